@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public class DevelopmentOnly : MonoBehaviour
+{
+	private void Awake()
+	{
+		DestroyImmediate(gameObject);
+		Resources.UnloadUnusedAssets();
+	}
+}

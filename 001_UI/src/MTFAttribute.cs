@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class MTFAttribute : UnityEngine.PropertyAttribute
+{
+	public MTFAttribute()
+		: base()
+	{
+	}
+}

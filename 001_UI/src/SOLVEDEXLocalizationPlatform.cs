@@ -1,0 +1,11 @@
+using System;
+
+[ Serializable]
+public class SOLVEDEXLocalizationPlatform
+{
+	public SOLVEDEXMasterText[] masterText;
+
+	public SOLVEDEXLocalizationPlatform()
+	{
+	}
+}

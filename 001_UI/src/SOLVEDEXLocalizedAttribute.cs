@@ -1,0 +1,9 @@
+using UnityEngine;
+using AdvancedInspector;
+
+public class SOLVEDEXLocalizedAttribute : FieldAttribute
+{
+	public SOLVEDEXLocalizedAttribute ()
+	{
+	}
+}

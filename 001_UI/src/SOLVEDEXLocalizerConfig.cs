@@ -1,0 +1,12 @@
+using UnityEngine;
+
+public class SOLVEDEXLocalizerConfig : ScriptableObject
+{
+	public SOLVEDEXMasterText[] mtfAll;
+
+	public SOLVEDEXMasterText[] MTFs{
+		get{
+			return mtfAll;
+		}
+	}
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+using DLC;
+
+[System.Serializable]
+public class SOLVEDEXLocalizerConfigRef : ObjectRef<SOLVEDEXLocalizerConfig> {
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class SOLVEDEXLocalizerSettings : ScriptableObject
+{
+	public SOLVEDEXLocalizationPlatform main; 
+	public SOLVEDEXLocalizationPlatform[] platforms;
+}
