@@ -62,7 +62,7 @@ public class BrushGradientColor : Brush
 
 		// A plain flood fill uses a single colour: the gradient evaluated at 0, which is
 		// brush.color after Init.
-		if (fillType == DrawingUtils.FillType.FLOOD_FILL)
+		if (fillType == DrawingUtils.FillType.SOLID)
 		{
 			TextureExtension.FloodFillArea(texture, texturePixelCols, brushPixels, brushPosX, brushPosY, (Color32)gradient.Evaluate (0), history, originaltexturePixelCols);
 		}

@@ -83,7 +83,7 @@ public class BrushGrid : MonoBehaviour
 			brushButtons.Add(brushButton);
 		}
 
-		Name = string.IsNullOrEmpty(p.name) ? p.name : SOLVEDEXLocalization.Instance.getString(p.title);
+		Name = string.IsNullOrEmpty(p.title) ? p.name : SOLVEDEXLocalization.Instance.getString(p.title);
 
 		if (!palette.Unlocked())
 		{

@@ -20,7 +20,7 @@ public class BrushSolidColor : Brush
 		newBrushHistory.brush = this;
 		newBrushHistory.fillType = fillType;
 
-		if(fillType == DrawingUtils.FillType.Flood)
+		if(fillType == DrawingUtils.FillType.SOLID)
 		{
 			TextureExtension.FloodFillArea(texture, texturePixelCols, brushPixels, brushPosX, brushPosY, color, newBrushHistory, originaltexturePixelCols);
 		}

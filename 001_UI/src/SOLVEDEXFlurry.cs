@@ -9,27 +9,33 @@ public class SOLVEDEXFlurry
 	}
 
 	public static void LogEvent(string eventName, bool isTimed){
+		logEvent(eventName, isTimed);
 	}
 	
 	public static void LogEvent(string eventName, Dictionary<string, string> parameters, bool isTimed){
 		if(parameters == null){
 			return;
 		}
+		logEventWithParameters(eventName, parameters, isTimed);
 	}
 	
 	public static void EndTimedEvent(string eventName, Dictionary<string, string> parameters){
 		if(parameters == null){
 			return;
 		}
+		endTimedEvent(eventName, parameters);
 	}
 	
 	public static void SetAge(int age){
+		setAge(age);
 	}
 	
 	public static void SetGender(string gender){
+		setGender(gender);
 	}
 	
 	public static void SetUserId(string userId){
+		setUserId(userId);
 	}
 	
 	// Native calls

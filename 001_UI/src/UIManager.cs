@@ -279,6 +279,9 @@ public class UIManager : SingletonBehaviour<UIManager>
 
     public void ShowLoadingPopup(string code)
     {
+        loadingPopupDependencies[code] = true;
+        if (loadingPopup == null)
+            loadingPopup = CreatePopup<LoadingPopup>();
     }
 
     public void HideLoadingPopup(string code)

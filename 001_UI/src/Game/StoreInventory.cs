@@ -77,6 +77,7 @@ namespace Game
 
         public void LoadPurchases()
         {
+            purchaseData.Clear();
             string jsonString = VFS.LoadStringFromFile(PLAYER_PACK_NAME, PLAYER_FOLDER_NAME, SAVE_FILE_NAME);
             if (jsonString == null)
                 return;

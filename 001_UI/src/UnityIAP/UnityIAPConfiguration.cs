@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using AdvancedInspector;
+using UnityEngine.Purchasing;
 
 namespace UnityIAP
 {

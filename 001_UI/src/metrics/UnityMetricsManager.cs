@@ -33,24 +33,31 @@ namespace metrics {
 		}
 
 		public static void LogTimedEvent(string eventID){
+			SOLVEDEXFlurry.LogEvent(eventID, true);
 		}
 
 		public static void LogTimedEvent(string eventID, string key, string value){
+			SOLVEDEXFlurry.LogEvent(eventID, new Dictionary<string, string>() { { key, value } }, true);
 		}
 
 		public static void LogTimedEvent(string eventID, Dictionary<string, string> eventParams){
+			SOLVEDEXFlurry.LogEvent(eventID, eventParams, true);
 		}
 		
 		public static void EndTimedEvent(string eventID, Dictionary<string, string> eventParams){
+			SOLVEDEXFlurry.EndTimedEvent(eventID, eventParams);
 		}
 		
 		public static void SetAge(int age){
+			SOLVEDEXFlurry.SetAge(age);
 		}
 		
 		public static void SetGender(string gender){
+			SOLVEDEXFlurry.SetGender(gender);
 		}
 		
 		public static void SetUserId(string userID){
+			SOLVEDEXFlurry.SetUserId(userID);
 		}
 		
 		public static void setDebugLogging(bool loggingEnabled){

@@ -54,8 +54,8 @@ namespace DLC
         public float forceWaitObject = 0.0f;
 
         /// <summary>
-        /// Base URL for server downloads; it is read from the persisted dlcinfo file in load and
-        /// returned by GetURL for every non-local request.
+        /// Base URL for server downloads; it is read from the persisted dlcinfo file in load or set by
+        /// UpdateDLC, and returned by GetURL for every non-local request.
         /// </summary>
         private string currentDLCURL = string.Empty;
 
@@ -285,6 +285,7 @@ namespace DLC
                         if (this.error != DLCError.None)
                         {
                             abs.useCount--;
+                            abs.setBundle(null);
                             yield break;
                         }
                     }
@@ -586,7 +587,7 @@ namespace DLC
 
         /// <summary>
         /// Local requests, and all requests when ignoreDLC is set, use the packaged folder; others
-        /// use the server URL restored by load.
+        /// use the server URL from load or UpdateDLC.
         /// </summary>
         private string GetURL(bool local)
         {
@@ -837,8 +838,8 @@ namespace DLC
         }
 		
 		/// <summary>
-		/// Must run after Startup. The url parameter is not read; server downloads use the URL
-		/// restored by load.
+		/// Must run after Startup. A non-null url becomes the server URL for downloads and is
+		/// saved; a null url keeps the URL restored by load.
 		/// </summary>
 		public IEnumerator UpdateDLC(int version, string url, bool firstLoad)
 		{
@@ -846,6 +847,8 @@ namespace DLC
 			{
 				yield break;
 			}
+			if (url != null)
+				this.currentDLCURL = url;
 
 			this.setError(DLCError.None);
 			GlobalLookupManager.DoStatusUpdate("DLC_STARTED", 0, 0);
@@ -931,6 +934,7 @@ namespace DLC
                     AssetBundleRequest r = bundle.LoadAssetAsync<GlobalLookupData>(GlobalLookupManager.GLOBAL_LOOKUP_DATA_ASSET);
                     yield return r;
                     newGlobalData = r.asset as GlobalLookupData;
+                    bundle.Unload(false);
                     if (newGlobalData != null)
                         this.localVersion = newGlobalData.version;
                 }
@@ -1203,8 +1207,9 @@ namespace DLC
                     }
 
 					// The manager's error is shared, so a failure from any load running at the
-					// same time also fails this request.
-					if (this.manager.error != DLCError.None)
+					// same time also fails this request; an optional bundle that failed without an
+					// error ends it with a null result too.
+					if (this.manager.error != DLCError.None || !manager.IsBundleLoaded(info.bundleName))
 					{
 						this.error = this.manager.error;
 						if (resultCallback != null)

@@ -11,7 +11,7 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using LZ4s;
+using LZ4ps;
 using UnityCommon.Util;
 
 namespace UnityCommon {
@@ -359,7 +359,7 @@ public static class VFS {
                     // size.
                     bw.Write(byteData.Length);
                     
-                    byteData = LZ4s.LZ4Codec.Encode32(byteData, 0, byteData.Length);
+                    byteData = LZ4ps.LZ4Codec.Encode32(byteData, 0, byteData.Length);
 
                     // Write Data
                     bw.Write(byteData);
@@ -385,6 +385,7 @@ public static class VFS {
                     using (BinaryReader reader = new BinaryReader(stream)) {
                         // Load a Header
                         byte[] header = reader.ReadBytes(4);
+                        if (header.Length < 4) throw new EndOfStreamException();
                         // Reading four bytes from a file shorter than four bytes returns a shorter
                         // array. The index check then throws, and the catch turns it into a null
                         // result, including for an empty legacy file.
@@ -411,7 +412,7 @@ public static class VFS {
                             byte[] byteData = reader.ReadBytes((int)reader.BaseStream.Length-8);
                             // byteLen, taken from the file, is the size the decoder must produce,
                             // matching what SaveStringToFile stored.
-                            byteData = LZ4s.LZ4Codec.Decode32(byteData, 0, byteData.Length, byteLen);
+                            byteData = LZ4ps.LZ4Codec.Decode32(byteData, 0, byteData.Length, byteLen);
                             json = System.Text.Encoding.UTF8.GetString(byteData);
                         } // Default Case - Return Plain Text (Legacy format)
                         else {

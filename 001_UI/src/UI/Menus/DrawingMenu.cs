@@ -4,10 +4,10 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 using UnityCommon.Singleton;
+using DLC;
 using metrics;
 using System;
 using System.Linq;
-using UI.Pages;
 using ads;
 using AdvancedInspector;
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UI.Menus.Components;
 using UnityCommon;
+using DLC;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -22,7 +23,7 @@ namespace UI.Menus {
 			base.Init ();
 			StartCoroutine (LoadDrawings ());
 			//fire metrics
-			metrics.UnityMetricsManager.LogEvent (metrics.Metrics.EventNames.INIT_GALLERY_MENU);
+			metrics.UnityMetricsManager.LogEvent (Metrics.EventNames.INIT_GALLERY_MENU);
 		}
 
 		public IEnumerator LoadDrawings () {
@@ -135,8 +136,8 @@ namespace UI.Menus {
 				action = ()=> {
 					
 					//fire metrics
-					string eventName = metrics.Metrics.EventNames.GALLERY_NEW_PAGE;
-					Dictionary<string, string> attributes = new Dictionary<string, string>() { {"page_id",button.userDrawing.pageId.ToString()}, { "last_modified", metrics.Metrics.MetricsManager.ConvertToUnixTimestamp(button.userDrawing.lastModified).ToString() } };
+					string eventName = Metrics.EventNames.GALLERY_NEW_PAGE;
+					Dictionary<string, string> attributes = new Dictionary<string, string>() { {"page_id",button.userDrawing.pageId.ToString()}, { "last_modified", Metrics.MetricsManager.ConvertToUnixTimestamp(button.userDrawing.lastModified).ToString() } };
 					metrics.UnityMetricsManager.LogEvent (eventName, attributes);
 
 					DrawingMenu drawingmenu = UIManager.Instance.CreateMenu<DrawingMenu> ();
@@ -151,8 +152,8 @@ namespace UI.Menus {
 				name = "BUTTON_CONTINUE",
 				action = () => {
 					//fire metrics
-					string eventName = metrics.Metrics.EventNames.GALLERY_CONTINUE_PAGE;
-					Dictionary<string, string> attributes = new Dictionary<string, string>() { {"page_id",button.userDrawing.pageId.ToString()}, { "last_modified", metrics.Metrics.MetricsManager.ConvertToUnixTimestamp(button.userDrawing.lastModified).ToString() } };
+					string eventName = Metrics.EventNames.GALLERY_CONTINUE_PAGE;
+					Dictionary<string, string> attributes = new Dictionary<string, string>() { {"page_id",button.userDrawing.pageId.ToString()}, { "last_modified", Metrics.MetricsManager.ConvertToUnixTimestamp(button.userDrawing.lastModified).ToString() } };
 					metrics.UnityMetricsManager.LogEvent (eventName, attributes);
 
 					DrawingMenu drawingmenu = UIManager.Instance.CreateMenu<DrawingMenu> ();
@@ -164,8 +165,8 @@ namespace UI.Menus {
 				name = "BUTTON_SHARE",
 				action = () => {
 					//fire metrics
-					string eventName = metrics.Metrics.EventNames.GALLERY_SHARE_PAGE;
-					Dictionary<string, string> attributes = new Dictionary<string, string>() { {"page_id",button.userDrawing.pageId.ToString()}, { "last_modified", metrics.Metrics.MetricsManager.ConvertToUnixTimestamp(button.userDrawing.lastModified).ToString() } };
+					string eventName = Metrics.EventNames.GALLERY_SHARE_PAGE;
+					Dictionary<string, string> attributes = new Dictionary<string, string>() { {"page_id",button.userDrawing.pageId.ToString()}, { "last_modified", Metrics.MetricsManager.ConvertToUnixTimestamp(button.userDrawing.lastModified).ToString() } };
 					metrics.UnityMetricsManager.LogEvent (eventName, attributes);
 
 					FramingMenu framingmenu = UIManager.Instance.CreateMenu<FramingMenu> ();
@@ -182,8 +183,8 @@ namespace UI.Menus {
 					popup.Init ("CONFIRM_DELETE_DRAWING", "CONFIRM_DELETE_DRAWING_DESC", "BUTTON_DELETE");
 					popup.OnConfirm += delegate () {
 						//fire metrics
-						string eventName = metrics.Metrics.EventNames.GALLERY_DELETE_PAGE;
-						Dictionary<string, string> attributes = new Dictionary<string, string>() { {"page_id",button.userDrawing.pageId.ToString()}, { "last_modified", metrics.Metrics.MetricsManager.ConvertToUnixTimestamp(button.userDrawing.lastModified).ToString() } };
+						string eventName = Metrics.EventNames.GALLERY_DELETE_PAGE;
+						Dictionary<string, string> attributes = new Dictionary<string, string>() { {"page_id",button.userDrawing.pageId.ToString()}, { "last_modified", Metrics.MetricsManager.ConvertToUnixTimestamp(button.userDrawing.lastModified).ToString() } };
 						metrics.UnityMetricsManager.LogEvent (eventName, attributes);
 
 						DrawingManager.Instance.DeleteUserDrawing (button.userDrawing);

@@ -48,7 +48,7 @@ namespace UI.Popovers
                 button.OnClick += gradientButton_OnClick;
 
                 // Solid is kept out of both sets, so UpdateVisibleButtons never hides it.
-                if (fillType != DrawingUtils.FillType.Solid)
+                if (fillType != DrawingUtils.FillType.SOLID)
                 {
                     if (DrawingUtils.IsReverseFill(fillType))
                     {

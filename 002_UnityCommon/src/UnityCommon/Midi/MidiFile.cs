@@ -324,10 +324,12 @@ namespace UnityCommon.Midi
                     tracks_[i].trackindex = i;
                     stream.Read(tracks_[i].midiData_, 0, len);
                 }
+                while (midiFormat_ == 0 && tracks_.Count < 16) tracks_.Add(new MidiTrack { trackindex = tracks_.Count }); //format 0: one track per channel
 
                 loopStart_ = loopEnd_ = -1.0f;
                 firstEvent_ = 999999.0f;
                 lastEvent_ = 0.0f;
+                midiTempo_ = 0.5f; //the standard's default (120 bpm) when the file sets no tempo
                 //read tracks
                 SOLVEDEXDebug.Log(string.Format("number of tracks: {0}\n", nTracks));
                 for (int trackDataIterator = 0; trackDataIterator < nTracks; trackDataIterator++)
@@ -397,7 +399,7 @@ namespace UnityCommon.Midi
                             }
                             else
                             {
-                                delta_offset = 1;
+                                delta_offset = 1 + track.midiData_[i]; //sysex: its length, then its data
                             }
                         }
                         else if (runningEvent == 8)
@@ -474,7 +476,7 @@ namespace UnityCommon.Midi
                 {
                     loopStart_ = firstEvent_;
                 }
-                for (int i = 0; i < nTracks; i++)
+                for (int i = 0; i < tracks_.Count; i++)
                 {
                     if(tracks_[i].loopStart_ == -1.0f)
                     {
@@ -639,7 +641,7 @@ namespace UnityCommon.Midi
                 MidiTrack track = tracks_[i];
                 for (int k = 0; k < track.note_.Count; k++)
                 {
-                    track.note_[k].handle.Stop();
+                    k = deleteNote(track, k); //stops it and returns it to the pool
                 }
                 track.note_.Clear();
             }
@@ -742,7 +744,7 @@ namespace UnityCommon.Midi
                         pitch = 1.0f;
                         for (int k = 0; k < track.note_.Count; k++)
                         {
-                            if (track.note_[k].pitch == pitch
+                            if (track.note_[k].handle.clip == instrument_[track.instrumentBank_].sample[note] //only this note's sound
                                 || !track.note_[k].handle.isPlaying)
                             {
                                 track.note_[k].handle.SetScheduledEndTime(when);

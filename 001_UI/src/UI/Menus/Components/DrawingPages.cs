@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Purchasing;
 
-using SOLVEDEX.Drawing;
 
 using DLC;
 using UnityCommon;
@@ -260,7 +259,7 @@ namespace UI.Menus.Components
 		private Texture loadedSprite = null;
 
 
-		public void Init(ColoringBookPage page, ColoringBookGroup group)
+		public void Init(ColoringBookPage page, ColoringBookGroup group = null)
 		{
 			this.group = group;
 			this.page  = page;
