@@ -66,7 +66,7 @@ public class CachedNativeAds : CustomYieldInstruction
 
     public bool HasAd ()
     {
-        return nativeAdCount < nativeAds.Count;
+        return Initialized () && nativeAdCount < nativeAds.Count;
     }
 
     /// <summary>

@@ -66,8 +66,8 @@ public class IndirectLayoutElement : MonoBehaviour {
         localPosition += (Vector3)positionOffset;
         self.transform.localPosition = localPosition;
 
-        self.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, other.sizeDelta.x);
-        self.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, other.sizeDelta.y);
+        self.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, other.rect.width);
+        self.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, other.rect.height);
     }
 
     /// <summary>

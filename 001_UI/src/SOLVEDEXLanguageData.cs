@@ -7,7 +7,7 @@ public class SOLVEDEXLanguageData : ScriptableObject
 
 	private int getHash(string id)
 	{
-		return id.GetHashCode();
+		int h = 0; foreach (char c in id) h = h * 31 + c; return h;
 	}
 
 	public string GetString(string id)
@@ -24,7 +24,7 @@ public class SOLVEDEXLanguageData : ScriptableObject
 		if (id == null)
 			return false;
 
-		var hash = id.GetHashCode();
+		var hash = this.getHash(id);
 		var index = System.Array.IndexOf(this.hashes, hash);
 		return index >= 0;
 	}

@@ -208,6 +208,7 @@ public class SponsoredAdsButton : MonoBehaviour
 
 		for (int i = 1; i < parts.Length; ++i) {
 			int index = parts [i].IndexOf (';');
+			if (index < 0) continue;
 			string prefix = parts [i].Substring (0, index);
 			try {
 				int code = Convert.ToInt32 (prefix, 16);

@@ -36,7 +36,7 @@ public class TextureButton : MonoBehaviour
     {
         if (updateIconCoroutine != null)
         {
-            StopCoroutine(updateIconCoroutine);
+            menu.StopCoroutine(updateIconCoroutine);
         }
         updateIconCoroutine = menu.StartCoroutine(UpdateIconCo(menu));
     }

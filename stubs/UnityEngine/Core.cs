@@ -333,7 +333,8 @@ namespace UnityEngine
             return StartCoroutine((IEnumerator)m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value }));
         }
 
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
+        // only the behaviour that started a routine stops it
+        public void StopCoroutine(Coroutine routine) { if (routine != null && coroutines_.Contains(routine)) routine.Stop(); }
         public void StopCoroutine(IEnumerator routine)
         {
             foreach (Coroutine c in coroutines_.ToArray()) if (c.Runs(routine)) c.Stop();

@@ -26,15 +26,18 @@ namespace UnityEngine
         /// <summary>Seconds that one frame lasts.</summary>
         public static float FrameTime = 1f / 30f;
 
-        /// <summary>Clears the scene, the time, the input and the log; paths and settings stay.</summary>
+        /// <summary>Clears the scene, the time, the input and the log; paths, settings and DontSave objects stay.</summary>
         public static void Reset()
         {
             Object[] all;
             lock (lock_) all = objects_.ToArray();
-            foreach (Object o in all) o.destroyed_ = true;
+            // objects kept across scene loads (HideFlags.DontSave) survive, as in Unity
+            List<Object> kept = all.Where(o => (o as Component)?.gameObject_ is GameObject g ? Kept(g) : o is GameObject go && Kept(go)).ToList();
+            foreach (Object o in all) if (!kept.Contains(o)) o.destroyed_ = true;
             lock (lock_)
             {
                 objects_.Clear();
+                objects_.AddRange(kept);
                 starts_.Clear();
                 routines_.Clear();
                 destroys_.Clear();
@@ -46,6 +49,8 @@ namespace UnityEngine
         }
 
         static partial void ResetHost();
+
+        private static bool Kept(GameObject go) { return (go.hideFlags & HideFlags.DontSave) == HideFlags.DontSave && !go.destroyed_; }
 
         /// <summary>Runs one frame of the player loop.</summary>
         public static void Frame()

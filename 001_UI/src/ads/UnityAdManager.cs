@@ -146,6 +146,7 @@ namespace ads
 		public static NativeAdPlacement GetNativeAdPlacement(string placement)
 		{
             string json = getNativeAdPlacement(placement);
+            if (string.IsNullOrEmpty(json)) return null;
             byte[] mainImgData = getNativeAdMainImg(placement);
             byte[] iconImgData = getNativeAdIconImg(placement);
             Debug.Log("json = " + json);

@@ -11,6 +11,9 @@ namespace UnityEngine
 {
     public static partial class Engine
     {
+        /// <summary>Hears every change of a Text's text, as a host watches the screen.</summary>
+        public static Action<UI.Text> TextChanged;
+
         /// <summary>Taps the middle of a UI object; see Click(go, position).</summary>
         public static bool Click(GameObject go)
         {

@@ -92,7 +92,8 @@ namespace UnityEngine.UI
 
     public class Text : MaskableGraphic
     {
-        public string text { get; set; } = string.Empty;
+        private string text_ = string.Empty;
+        public string text { get { return text_; } set { text_ = value; Engine.TextChanged?.Invoke(this); } }
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }

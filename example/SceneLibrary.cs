@@ -1,0 +1,65 @@
+/*
+ * The library menu's prefab and the prefabs of its buttons: books (plain, featured and event),
+ * group headers, pages, the buy-all and refresh buttons.
+ */
+using UI.Menus;
+using UI.Menus.Components;
+using UnityEngine;
+using UnityEngine.UI;
+
+public partial class Scene
+{
+	void Library()
+	{
+		LibraryMenu menu = Child(prefabs, "LibraryMenu").AddComponent<LibraryMenu>();
+		menu.title = "MENU_LIBRARY";
+		menu.itemList = List(menu, "items");
+		menu.drawingList = List(menu, "drawings");
+		menu.eventList = List(menu, "events");
+		menu.libraryItemPrefab = Book<LibraryItemButton>("LibraryItem").gameObject;
+		menu.libraryItemFeaturedPrefab = Book<LibraryFeaturedItemButton>("LibraryFeaturedItem").gameObject;
+		menu.libraryItemFeaturedPrefab.GetComponent<LibraryFeaturedItemButton>().background = menu.libraryItemFeaturedPrefab.GetComponent<Image>();
+		menu.libraryItemEventPrefab = Book<LibraryEventItemButton>("LibraryEventItem").gameObject;
+		menu.libraryItemEventPrefab.GetComponent<LibraryEventItemButton>().background = menu.libraryItemEventPrefab.GetComponent<Image>();
+		menu.libraryBuyAllButton = Child(prefabs, "BuyAll");
+		menu.libraryBuyAllButton.AddComponent<Button>();
+
+		LibraryItemHeader header = Child(prefabs, "GroupHeader").AddComponent<LibraryItemHeader>();
+		header.label = Child(header.transform, "label").AddComponent<Text>();
+		header.background = Button(header.gameObject, header.Click).GetComponent<Image>();
+		header.lockIcon = Child(header.transform, "lock");
+		header.gameObject.AddComponent<LayoutElement>();
+		menu.groupHeaderPrefab = header.gameObject;
+
+		LibraryDrawingButton page = Child(prefabs, "LibraryDrawing").AddComponent<LibraryDrawingButton>();
+		page.border = Button(page.gameObject, page.Click).GetComponent<Image>();
+		page.image = Child(page.transform, "image").AddComponent<RawImage>();
+		page.outline = Child(page.transform, "outline").AddComponent<RawImage>();
+		page.premiumObj = Child(page.transform, "premium");
+		page.timerObj = Child(page.transform, "timer");
+		page.dropShadow = Child(page.transform, "shadow");
+		page.loadingSpinner = Child(page.transform, "loading");
+		menu.libraryDrawingPrefab = page.gameObject;
+
+		RefreshDailyButton refresh = Child(prefabs, "RefreshDaily").AddComponent<RefreshDailyButton>();
+		menu.refreshDailyButton = Button(refresh.gameObject, refresh.Click).gameObject;
+		menus.Add(menu.gameObject);
+	}
+
+	static ScrollRect List(LibraryMenu menu, string name)
+	{
+		ScrollRect list = Child(menu.transform, name).AddComponent<ScrollRect>();
+		list.viewport = Rect(list.transform, "viewport");
+		list.content = Rect(list.viewport, "content");
+		return list;
+	}
+
+	T Book<T>(string name) where T : LibraryItemButton
+	{
+		T book = Child(prefabs, name).AddComponent<T>();
+		book.label = Child(book.transform, "label").AddComponent<Text>();
+		book.icon = Child(book.transform, "icon").AddComponent<Image>();
+		Button(book.gameObject, book.Click);
+		return book;
+	}
+}

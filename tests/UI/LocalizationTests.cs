@@ -1,0 +1,113 @@
+// Localization: language choice, lookups over configs, loading through the DLC, localized labels.
+using System;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static DlcFixture;
+
+[Collection("Engine")]
+public class LocalizationTests : IDisposable
+{
+    public LocalizationTests() { Engine.Reset(); }
+    public void Dispose() { Engine.SetLanguage(SystemLanguage.English); }
+
+    private static SOLVEDEXLocalization Loc => SOLVEDEXLocalization.Instance;
+
+    // Tables written in the editor hold Mono's string hashes (31 * h + c), the same in every run.
+    private static int Hash(string s) { int h = 0; foreach (char c in s) h = h * 31 + c; return h; }
+
+    // a language table; pairs are "ID=text"
+    private static SOLVEDEXLanguageData Lang(string code, params string[] pairs)
+    {
+        var data = ScriptableObject.CreateInstance<SOLVEDEXLanguageData>();
+        data.name = code; // the language code
+        data.hashes = pairs.Select(p => Hash(p.Split('=')[0])).ToArray();
+        data.strings = pairs.Select(p => p.Split('=')[1]).ToArray();
+        return data;
+    }
+
+    private static SOLVEDEXLocalizerConfig Config(string name, params SOLVEDEXLanguageData[] langs)
+    {
+        var mtf = ScriptableObject.CreateInstance<SOLVEDEXMasterText>();
+        mtf.data = langs;
+        var config = ScriptableObject.CreateInstance<SOLVEDEXLocalizerConfig>();
+        config.name = name;
+        config.mtfAll = new[] { mtf };
+        return config;
+    }
+
+    [Fact]
+    public void Localization_PicksLanguage_NewestConfigWins_SameNameReplacesInPlace()
+    {
+        Engine.SetLanguage(SystemLanguage.French);
+        Loc.addConfiguration(Config("base", Lang("en", "HI=Hello", "BYE=Bye"), Lang("fr", "HI=Bonjour", "BYE=Salut")));
+        Assert.Equal(("fr", "Bonjour", "NOPE"), (Loc.CurrentLanguage, Loc.getString("HI"), Loc.getString("NOPE")));
+        Assert.True(Loc.hasString("BYE") && !Loc.hasString("NOPE") && !Loc.hasString(null));
+
+        Loc.addConfiguration(Config("extra", Lang("fr", "HI=Coucou")));
+        Assert.Equal("Coucou", Loc.getString("HI"));
+        // "base" again: its old strings go, and it stays below "extra"
+        Loc.addConfiguration(Config("base", Lang("fr", "HI=Allo", "NEW=Neuf")));
+        Assert.Equal(("Coucou", "Neuf", "BYE"), (Loc.getString("HI"), Loc.getString("NEW"), Loc.getString("BYE")));
+    }
+
+    [Theory]
+    [InlineData(SystemLanguage.German, "en")]
+    // the data names these languages by Android's locale codes
+    [InlineData(SystemLanguage.Hebrew, "iw")]
+    [InlineData(SystemLanguage.Indonesian, "in")]
+    [InlineData(SystemLanguage.Norwegian, "no")]
+    public void Localization_FallsBackToEnglish_AndKnowsAndroidCodes(SystemLanguage language, string expected)
+    {
+        Engine.SetLanguage(language);
+        Loc.addConfiguration(Config("c", Lang("en", "HI=Hello"), Lang("iw", "HI=1"), Lang("in", "HI=2"), Lang("no", "HI=3")));
+        Assert.Equal(expected, Loc.CurrentLanguage);
+    }
+
+    [Fact]
+    public void Localization_LoadsItsConfigThroughTheDlc()
+    {
+        using (var fx = new DlcFixture())
+        {
+            fx.Standard();
+            Manifest(fx.Server, "Server Manifest", "a", "b>c", "c", "loc");
+            Master(fx.Server, 5, new[] { "a*", "b", "c", "loc" }, "loc=3:Assets/loc.asset");
+            Bundle(fx.Server, "loc",
+                ("Assets/loc.asset", Asset<SOLVEDEXLocalizerConfig>(new { mtfAll = new[] { "Assets/m.asset" } })),
+                ("Assets/m.asset", Asset<SOLVEDEXMasterText>(new { data = new[] { "Assets/en.asset" } })),
+                ("Assets/en.asset", Asset<SOLVEDEXLanguageData>(new { hashes = new[] { Hash("HI") }, strings = new[] { "Hello" } })));
+            fx.Update();
+            Loc.localization = new SOLVEDEXLocalizerConfigRef { guid = "loc" };
+            Run(Loc.Load());
+            Assert.Equal("Hello", Loc.getString("HI"));
+        }
+    }
+
+    // a bundled asset of type T with the given fields
+    private static byte[] Asset<T>(object fields)
+    {
+        var all = fields.GetType().GetProperties().ToDictionary(p => p.Name, p => p.GetValue(fields));
+        all["$type"] = typeof(T).FullName;
+        return Json(all);
+    }
+
+    [Fact]
+    public void UILocalize_SetsTextFromKeyOrOwnText_ContextBarButton_ColoursByType()
+    {
+        Loc.addConfiguration(Config("c", Lang("en", "HI=Hello", "Own=Mine")));
+        GameObject a = new GameObject("a"), b = new GameObject("b");
+        a.AddComponent<UILocalizeSOLVEDEX>().key = "HI";
+        b.AddComponent<Text>().text = "Own";
+        b.AddComponent<UILocalizeSOLVEDEX>().localize = false;
+        Engine.Frame();
+        Assert.Equal(("Hello", "Mine"), (a.GetComponent<Text>().text, b.GetComponent<Text>().text));
+        Assert.Null(a.GetComponent<UILocalizeSOLVEDEX>());
+
+        var button = new GameObject("c").AddComponent<ContextBarButton>();
+        button.label = a.GetComponent<Text>();
+        button.buttonColors = new[] { Color.white, Color.red };
+        button.Init(new ContextBar.ContextInfo { name = "HI", buttonType = ContextBarButton.ButtonType.DANGER });
+        Assert.Equal(("Hello", Color.red), (button.label.text, button.label.color));
+    }
+}
