@@ -23,5 +23,4 @@ foreach (LibraryItemButton book in scene.ui.CurrentMenu?.GetComponentsInChildren
 	output.WriteLine("book: " + book.label.text);
 foreach (string error in Engine.Logs.Where(l => l.StartsWith("Error") || l.StartsWith("Exception")))
 	output.WriteLine(error);
-output.WriteLine("loc: " + SOLVEDEXLocalization.Instance.hasData + " " + SOLVEDEXLocalization.Instance.CurrentLanguage + " " + UnityEngine.Object.FindObjectsOfType<SOLVEDEXLocalization>().Length + " " + SOLVEDEXLocalization.Instance.gameObject.name);
 Directory.Delete(content, true);

@@ -6,8 +6,8 @@
  * Engine.WebRoot serves, go the lookup answer (stubs/dlc/DlcLookup) and, at its dlc_url, the
  * Server Manifest, master.unity3d (the catalogue at its dlc_version) and one bundle per folder of
  * stubs/dlc/bundles. The catalogue names each asset by its path, a sprite by "path|name". A
- * "*.strings" file (KEY=text lines) becomes the localizer's language data, hashed as this process
- * hashes strings, which is why the content is built at start.
+ * "*.strings" file (KEY=text lines) becomes the localizer's language data, its keys hashed as
+ * SOLVEDEXLanguageData looks them up.
  */
 using System;
 using System.Collections.Generic;
@@ -74,9 +74,16 @@ public static class SampleContent
 		return new Dictionary<string, object>
 		{
 			{ "$type", typeof(SOLVEDEXLanguageData).FullName },
-			{ "hashes", strings.Select(s => s.Key.GetHashCode()) },
+			{ "hashes", strings.Select(s => Hash(s.Key)) },
 			{ "strings", strings.Select(s => s.Value) },
 		};
+	}
+
+	public static int Hash(string key)
+	{
+		int h = 0;
+		foreach (char c in key) h = h * 31 + c;
+		return h;
 	}
 
 	static void Manifest(string file, Dictionary<string, object> bundles)

@@ -161,7 +161,7 @@ public partial class Scene
 	{
 		SOLVEDEXLanguageData english = ScriptableObject.CreateInstance<SOLVEDEXLanguageData>();
 		english.name = "en";
-		english.hashes = strings.Select(s => s.Key.GetHashCode()).ToArray();
+		english.hashes = strings.Select(s => SampleContent.Hash(s.Key)).ToArray();
 		english.strings = strings.Select(s => s.Value).ToArray();
 		SOLVEDEXMasterText text = ScriptableObject.CreateInstance<SOLVEDEXMasterText>();
 		text.data = new[] { english };

@@ -17,10 +17,12 @@ public partial class Scene
 		menu.drawingList = List(menu, "drawings");
 		menu.eventList = List(menu, "events");
 		menu.libraryItemPrefab = Book<LibraryItemButton>("LibraryItem").gameObject;
-		menu.libraryItemFeaturedPrefab = Book<LibraryFeaturedItemButton>("LibraryFeaturedItem").gameObject;
-		menu.libraryItemFeaturedPrefab.GetComponent<LibraryFeaturedItemButton>().background = menu.libraryItemFeaturedPrefab.GetComponent<Image>();
-		menu.libraryItemEventPrefab = Book<LibraryEventItemButton>("LibraryEventItem").gameObject;
-		menu.libraryItemEventPrefab.GetComponent<LibraryEventItemButton>().background = menu.libraryItemEventPrefab.GetComponent<Image>();
+		LibraryFeaturedItemButton featured = Book<LibraryFeaturedItemButton>("LibraryFeaturedItem");
+		featured.background = featured.GetComponent<Image>();
+		menu.libraryItemFeaturedPrefab = featured.gameObject;
+		LibraryEventItemButton events = Book<LibraryEventItemButton>("LibraryEventItem");
+		events.background = events.GetComponent<Image>();
+		menu.libraryItemEventPrefab = events.gameObject;
 		menu.libraryBuyAllButton = Child(prefabs, "BuyAll");
 		menu.libraryBuyAllButton.AddComponent<Button>();
 

@@ -167,7 +167,7 @@ public static class TextureExtension
         Color32[] newColors = new Color32[colors.Length];
         System.Array.Copy(colors, newColors, colors.Length);
 
-        int x0 = 0;
+        int x0 = -1;
         int y0 = 0;
         for (var i = 0; i < coloredPixels.Length; i++)
         {
@@ -180,7 +180,7 @@ public static class TextureExtension
             if (coloredPixels[i] != 0xFF)
                 continue;
 
-            var xC = ((x0) - startX) -1;
+            var xC = ((x0) - startX);
             var yC = ((y0) - startY) -0;
 
             float val = 0;

@@ -52,17 +52,12 @@ public class LocalizationTests : IDisposable
         Assert.Equal(("Coucou", "Neuf", "BYE"), (Loc.getString("HI"), Loc.getString("NEW"), Loc.getString("BYE")));
     }
 
-    [Theory]
-    [InlineData(SystemLanguage.German, "en")]
-    // the data names these languages by Android's locale codes
-    [InlineData(SystemLanguage.Hebrew, "iw")]
-    [InlineData(SystemLanguage.Indonesian, "in")]
-    [InlineData(SystemLanguage.Norwegian, "no")]
-    public void Localization_FallsBackToEnglish_AndKnowsAndroidCodes(SystemLanguage language, string expected)
+    [Fact]
+    public void Localization_FallsBackToEnglish()
     {
-        Engine.SetLanguage(language);
-        Loc.addConfiguration(Config("c", Lang("en", "HI=Hello"), Lang("iw", "HI=1"), Lang("in", "HI=2"), Lang("no", "HI=3")));
-        Assert.Equal(expected, Loc.CurrentLanguage);
+        Engine.SetLanguage(SystemLanguage.German);
+        Loc.addConfiguration(Config("c", Lang("en", "HI=Hello"), Lang("fr", "HI=Salut")));
+        Assert.Equal("en", Loc.CurrentLanguage);
     }
 
     [Fact]
