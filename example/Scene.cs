@@ -99,9 +99,12 @@ public partial class Scene
 		nav.galleryButton = Button(Child(nav.transform, "gallery"), nav.OpenGalleryMenu).gameObject.AddComponent<BasicButton>();
 		nav.dailyDrawingButton = Button(Child(nav.transform, "daily"), nav.OpenDailyMenu).gameObject.AddComponent<BasicButton>();
 		nav.dailyDrawingNotification = Child(nav.transform, "newPage");
-		// the other bars wait, inactive, for their menus
+		Button(Child(nav.transform, "options"), nav.OpenOptionsMenu);
+		// the other bars wait, inactive, for their menus; the footer takes the height of the bar shown
 		hud.drawingNavBar = Child(hud.transform, "drawingNavBar", false).AddComponent<DrawingNavBar>();
 		hud.framingNavBar = Child(hud.transform, "framingNavBar", false).AddComponent<FramingNavBar>();
+		foreach ((Component bar, float height) in new (Component, float)[] { (nav, 160), (hud.drawingNavBar, 300), (hud.framingNavBar, 260) })
+			((RectTransform)bar.transform).sizeDelta = new Vector2(1080, height);
 
 		// the question that DLCManager asks when the client is too old
 		ConfirmPopup confirm = Child(prefabs, "ConfirmPopup").AddComponent<ConfirmPopup>();

@@ -1,7 +1,7 @@
 /*
- * The drawing menu's prefab and the HUD's drawing nav bar: the palette's brush grid with its brush
- * buttons, the gradient popover with its fill buttons, and the UI camera and event system that the
- * drawing menu's zoom and drag read.
+ * The drawing menu's prefab and the HUD's drawing nav bar: the brush grid that each palette copies,
+ * with its brush buttons, the gradient popover with its fill buttons, and the UI camera and event
+ * system that the drawing menu's zoom and drag read.
  */
 using System.Linq;
 using UI;
@@ -45,7 +45,7 @@ public partial class Scene
 		grid.colorGrid = Child(grid.transform, "colors").AddComponent<GridLayoutGroup>();
 		grid.colorGrid.gameObject.AddComponent<CanvasGroup>();
 		grid.premiumButton = Button(Child(grid.transform, "premium"), grid.ShowPremiumPurchasePopup);
-		// Click(bool) is wired with an argument in the editor, which the stand-in's Wire cannot hold
+		// the editor wires its button to Click(true), a call with an argument that Engine.Wire cannot hold
 		BrushButton brush = Child(prefabs, "BrushButton").AddComponent<BrushButton>();
 		brush.icon = Child(brush.transform, "icon").AddComponent<Image>();
 		brush.iconActive = Child(brush.transform, "iconActive").AddComponent<Image>();

@@ -1,9 +1,10 @@
 /*
  * The library menu's prefab and the prefabs of its buttons: books (plain, featured and event),
- * group headers, pages, the buy-all and refresh buttons.
+ * group headers, pages, the buy-all and refresh buttons; and the daily page's popup.
  */
 using UI.Menus;
 using UI.Menus.Components;
+using UI.Popups;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -28,7 +29,8 @@ public partial class Scene
 
 		LibraryItemHeader header = Child(prefabs, "GroupHeader").AddComponent<LibraryItemHeader>();
 		header.label = Child(header.transform, "label").AddComponent<Text>();
-		header.background = Button(header.gameObject, header.Click).GetComponent<Image>();
+		Button(header.gameObject, header.Click);
+		header.background = Child(header.transform, "background").AddComponent<Image>();
 		header.lockIcon = Child(header.transform, "lock");
 		header.gameObject.AddComponent<LayoutElement>();
 		menu.groupHeaderPrefab = header.gameObject;
@@ -46,12 +48,20 @@ public partial class Scene
 		RefreshDailyButton refresh = Child(prefabs, "RefreshDaily").AddComponent<RefreshDailyButton>();
 		menu.refreshDailyButton = Button(refresh.gameObject, refresh.Click).gameObject;
 		menus.Add(menu.gameObject);
+
+		DailyDrawingPopup daily = Child(prefabs, "DailyDrawingPopup").AddComponent<DailyDrawingPopup>();
+		daily.image = Child(daily.transform, "image").AddComponent<RawImage>();
+		daily.continueButton = Button(Child(daily.transform, "continue"), daily.Continue).gameObject;
+		Button(Child(daily.transform, "new"), daily.New);
+		Button(Child(daily.transform, "close"), daily.Close);
+		popups.Add(daily.gameObject);
 	}
 
 	static ScrollRect List(LibraryMenu menu, string name)
 	{
 		ScrollRect list = Child(menu.transform, name).AddComponent<ScrollRect>();
 		list.viewport = Rect(list.transform, "viewport");
+		list.viewport.sizeDelta = new Vector2(1080, 1500); // the visible part of the list
 		list.content = Rect(list.viewport, "content");
 		return list;
 	}

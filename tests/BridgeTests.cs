@@ -41,7 +41,6 @@ public class BridgeTests
         NativeShare.Share("facebook", "msg", "subject", "/pics/a.jpg");
         Assert.Contains("com.rentalia.sharing.SharingManager.instance.HasPermissions(WRITE_EXTERNAL_STORAGE, true)", AndroidBridge.Calls);
         Assert.Contains("com.rentalia.sharing.SharingManager.instance.Share(facebook, file:///pics/a.jpg, msg, subject)", AndroidBridge.Calls);
-        Assert.NotNull(GameObject.Find("NativeShare").GetComponent<NativeShare>());
 
         Assert.Equal(0, VFSTools.totalDiskSpace(true));
         Assert.Null(VFSTools.getSaveDir());

@@ -108,7 +108,7 @@ public class DailyDrawingData
 	{
 		get
 		{
-			return todaysPageId != lastViewedPageId;
+			return todaysPageId != -1 && todaysPageId != lastViewedPageId;
 		}
 	}
 

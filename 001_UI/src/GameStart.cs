@@ -26,6 +26,12 @@ public class GameStart : MonoBehaviour
 		DailyDrawingData.Instance.Load();
 		StoreInventory.Instance.LoadPurchases();
 		ColouringBookAdManager.Instance.LoadLocalAdData();
+		if (ColouringBookAdManager.Instance.LocalAdData.InstallTime == DrawingManager.epoch)
+		{
+			// the first launch is the install
+			ColouringBookAdManager.Instance.LocalAdData.registerInstallTime(System.DateTime.UtcNow);
+			ColouringBookAdManager.Instance.SaveLocalAdData();
+		}
 
 		UnityMetricsManager.Init("colouring_book");
 		UnityIAPHandler.Instance.Init();

@@ -31,6 +31,13 @@ namespace UnityEngine
         {
             Object[] all;
             lock (lock_) all = objects_.ToArray();
+            // the scene unloads: its objects get OnDisable and OnDestroy, as in Unity
+            foreach (GameObject go in all.OfType<GameObject>())
+            {
+                if (go.destroyed_ || Kept(go) || go.transform.parent != null) continue;
+                try { go.DestroyNow(); } catch (Exception e) { Debug.LogException(e); }
+            }
+            lock (lock_) all = objects_.ToArray();
             // objects kept across scene loads (HideFlags.DontSave) survive, as in Unity
             List<Object> kept = all.Where(o => (o as Component)?.gameObject_ is GameObject g ? Kept(g) : o is GameObject go && Kept(go)).ToList();
             foreach (Object o in all) if (!kept.Contains(o)) o.destroyed_ = true;

@@ -111,21 +111,33 @@ public class GalleryTests : SavedDrawings
         Assert.False(buttons[0]);
         Assert.False(File.Exists(trout.FullSavePath) || File.Exists(trout.FullThumbPath));
         Assert.True(File.Exists(robin.FullSavePath));
-        Assert.Equal(new[] { robin }, DrawingManager.Instance.GetAllUserDrawings());
+        DrawingManager saved = new DrawingManager();
+        saved.Load();
+        Assert.Equal(new[] { robin.FullSavePath }, saved.GetAllUserDrawings().Select(d => d.FullSavePath));
         Assert.Equal(new[] { robin }, OpenGallery().Select(b => b.userDrawing));
     }
 
     [Fact]
-    public void ADrawingWhoseBundleIsMissingIsLeftOutAndTheDownloadIsOffered()
+    public void ADrawingWhoseBundleIsMissingIsLeftOutUntilTheOfferedDownloadBringsItBack()
     {
+        // the page bundle goes from the server and from the cache after startup
         string root = SampleContent.Build(TestPaths.NewFolder());
-        File.Delete(Path.Combine(root, "web", "dlc-content.example", "colouring", "pages"));
         Start(root);
-        Save(301, red, 1);
+        string bundle = Path.Combine(root, "web", "dlc-content.example", "colouring", "pages");
+        File.Move(bundle, bundle + ".away");
+        Directory.Delete(Path.Combine(Engine.CacheRoot, "pages"), true);
+        UserDrawing robin = Save(301, red, 1);
         Assert.Empty(OpenGallery());
+        Assert.Equal(new[] { robin }, DrawingManager.Instance.GetAllUserDrawings());
         ConfirmPopup popup = Popup<ConfirmPopup>();
         Assert.Equal("Pages missing", popup.titleText.text);
+
+        File.Move(bundle + ".away", bundle);
         popup.Confirm();
         Assert.True(scene.ui.splashScreenPanel.gameObject.activeSelf);
+        Assert.True(Engine.RunUntil(() => scene.splash.tapToContinue.activeSelf));
+        Engine.Click(scene.splash.gameObject);
+        Assert.True(Engine.RunUntil(() => scene.ui.CurrentMenu is LibraryMenu, 100));
+        Assert.Equal(new[] { robin }, OpenGallery().Select(b => b.userDrawing));
     }
 }

@@ -267,6 +267,7 @@ namespace UI.Menus
 			base.Reset();
 			itemList.gameObject.SetActive(true);
 			drawingList.gameObject.SetActive(false);
+			currentBook = null;
 			eventList.gameObject.SetActive(false);
 			itemList.verticalNormalizedPosition = 1.0f;
 			drawingList.verticalNormalizedPosition = 1.0f;
@@ -357,6 +358,7 @@ namespace UI.Menus
 					}
 				
 					drawingList.gameObject.SetActive(false);
+					currentBook = null;
 					drawingButtons.Clear();
 				
 					Utils.DestroyChildren(drawingList.content);
@@ -505,7 +507,9 @@ namespace UI.Menus
 		void refreshButton_OnClick (RefreshDailyButton button)
 		{
 			Debug.Log("Refresh BUtton CLicked");
-			LoadBook(currentBook);
+			ColoringBook book = currentBook;
+			Back(); // LoadBook registers the book's back action again
+			LoadBook(book);
 		}
 
 		Coroutine resourceManagementCo;
@@ -691,7 +695,7 @@ namespace UI.Menus
 			{
 				var text = DailyDrawingData.Instance.TimeRemaining;
 
-				if(currentDailyPageId != DailyDrawingData.Instance.GetTodaysPage().id)
+				if(currentDailyPageId != (DailyDrawingData.Instance.GetTodaysPage()?.id ?? -1))
 				{
 					text = SOLVEDEXLocalization.Instance.getString("NEW_IMAGE_AVAILABLE");
 					refreshButton.gameObject.SetActive(true);
