@@ -65,6 +65,8 @@ public partial class Scene
 			.Where(s => s.Key.StartsWith("STATUS_") || s.Key.StartsWith("DLC_")).ToArray());
 		game.AddComponent<DLCManager>();
 		game.AddComponent<AdDataRequester>();
+		game.AddComponent<AdSupport>();
+		new GameObject("UnityAdManager").AddComponent<ads.UnityAdManager>();
 		start = game.AddComponent<GameStart>();
 		start.allDataRef = new AllDataRef { guid = SampleContent.AllDataGuid };
 

@@ -234,10 +234,10 @@ public class NavigationTests
         basic.spriteOn = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
         basic.spriteOff = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
         basic.Highlighted = true;
-        Assert.Equal(new[] { Color.red, Color.green }, new[] { button.targetGraphic.color, icon.color });
+        Assert.Equal(new[] { Color.red, Color.gray }, new[] { button.targetGraphic.color, icon.color });
         Assert.Same(basic.spriteOn, icon.sprite);
         basic.Highlighted = false;
-        Assert.Equal(new[] { Color.black, Color.gray }, new[] { button.targetGraphic.color, icon.color });
+        Assert.Equal(new[] { Color.black, Color.green }, new[] { button.targetGraphic.color, icon.color });
         Assert.Same(basic.spriteOff, icon.sprite);
     }
 }

@@ -53,7 +53,7 @@ public class BasicButton : MonoBehaviour {
 
 	void UpdateState() {
 		if(icon != null) {
-			icon.color = highlighted_ ? (overrideColor? iconOn : Color.white) : (overrideColor? iconOff : SOLVEDEX_BLUE);
+			icon.color = highlighted_ ? (overrideColor? iconOff : Color.white) : (overrideColor? iconOn : SOLVEDEX_BLUE);
 		}
 		if(button != null) {
 			button.targetGraphic.color = highlighted_ ? (overrideColor ? colorOn : SOLVEDEX_BLUE) : (overrideColor ? colorOff : Color.white);
