@@ -5,7 +5,6 @@ using UI.Menus;
 using UI.Menus.Components;
 using UI.Popovers;
 using UI.Popups;
-using UnityCommon;
 using UnityEngine;
 using Xunit;
 using F = DrawingUtils.FillType;
@@ -21,12 +20,7 @@ public class DrawingTests : System.IDisposable
 
     public DrawingTests()
     {
-        Engine.Reset();
-        TestPaths.Ensure();
-        VFS.DeleteFile("cache:dlcinfo");
-        Scene.Use(content, saves);
-        scene = Scene.Load();
-        Assert.True(Engine.RunUntil(() => scene.splash.tapToContinue.activeSelf, 300));
+        scene = StartedGame.Start(content, saves);
         Engine.Click(scene.splash.gameObject);
         Engine.RunFrames(2);
     }

@@ -16,15 +16,10 @@ public abstract class SavedDrawings
 
     protected void Start(string root)
     {
-        Engine.Reset();
-        TestPaths.Ensure();
-        Scene.Use(root, TestPaths.NewFolder());
-        scene = Scene.Load();
-        Assert.True(Engine.RunUntil(() => scene.splash.tapToContinue.activeSelf));
+        scene = StartedGame.Start(root, TestPaths.NewFolder());
         Engine.Click(scene.splash.gameObject);
         Assert.True(Engine.RunUntil(() => scene.ui.CurrentMenu != null, 100));
-        foreach (UserDrawing old in DrawingManager.Instance.GetAllUserDrawings())
-            DrawingManager.Instance.DeleteUserDrawing(old);
+        StartedGame.ClearSaves();
     }
 
     // A page coloured in one colour, saved minutesAgo, its images unloaded as the drawing menu leaves them.

@@ -4,7 +4,6 @@ using System.Linq;
 using UI.Menus;
 using UI.Menus.Components;
 using UI.Popups;
-using UnityCommon;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -20,16 +19,8 @@ public class LibraryTests
 
     public LibraryTests()
     {
-        Engine.Reset();
-        TestPaths.Ensure();
-        VFS.DeleteFile("cache:dlcinfo");
-        Scene.Use(content, saves);
-        scene = Scene.Load();
-        Assert.True(Engine.RunUntil(() => scene.splash.tapToContinue.activeSelf));
-        // the saves that outlive a game in this process start empty
-        new DailyDrawingData().Save();
-        DailyDrawingData.Instance.Load();
-        foreach (UserDrawing d in DrawingManager.Instance.GetAllUserDrawings()) DrawingManager.Instance.DeleteUserDrawing(d);
+        scene = StartedGame.Start(content, saves);
+        StartedGame.ClearSaves();
         Engine.Click(scene.splash.gameObject);
         Engine.RunFrames(2);
     }

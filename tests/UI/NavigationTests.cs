@@ -4,7 +4,6 @@ using System.Linq;
 using UI.Menus;
 using UI.Menus.Components;
 using UI.Popups;
-using UnityCommon;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -19,16 +18,8 @@ public class NavigationTests
 
     public NavigationTests()
     {
-        Engine.Reset();
-        TestPaths.Ensure();
-        VFS.DeleteFile("cache:dlcinfo");
-        Scene.Use(content, saves);
-        Scene scene = Scene.Load();
-        Assert.True(Engine.RunUntil(() => scene.splash.tapToContinue.activeSelf, 300));
-        // the saves that outlive a game in this process start empty
-        new DailyDrawingData().Save();
-        DailyDrawingData.Instance.Load();
-        foreach (UserDrawing d in DrawingManager.Instance.GetAllUserDrawings()) DrawingManager.Instance.DeleteUserDrawing(d);
+        Scene scene = StartedGame.Start(content, saves);
+        StartedGame.ClearSaves();
         Engine.Click(scene.splash.gameObject);
         Engine.RunFrames(2);
         ui = scene.ui;

@@ -7,7 +7,6 @@ using UI.Popups;
 using UnityEngine;
 using UnityEngine.Purchasing;
 using UnityEngine.UI;
-using UnityCommon;
 using UnityIAP;
 using Xunit;
 
@@ -22,12 +21,7 @@ public class StoreTests : IDisposable
 
     public StoreTests()
     {
-        Engine.Reset();
-        TestPaths.Ensure();
-        VFS.DeleteFile("cache:dlcinfo");
-        Scene.Use(content.Value, TestPaths.NewFolder());
-        scene = Scene.Load();
-        Assert.True(Engine.RunUntil(() => scene.splash.tapToContinue.activeSelf));
+        scene = StartedGame.Start(content.Value, TestPaths.NewFolder());
         Engine.Click(scene.splash.gameObject);
         Assert.True(Engine.RunUntil(() => scene.ui.CurrentMenu != null, 100));
         ads = new GameObject("ads", typeof(AdSupport));
