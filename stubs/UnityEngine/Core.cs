@@ -16,7 +16,7 @@ namespace UnityEngine
     public partial class Object
     {
         private static int nextId_ = 1;
-        private readonly int id_ = nextId_++;
+        private int id_ = nextId_++;
         internal bool destroyed_;
 
         public virtual string name { get; set; } = string.Empty;
@@ -53,7 +53,7 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
-        internal virtual void DestroyNow() { destroyed_ = true; Engine.Forget(this); }
+        internal virtual void DestroyNow() { destroyed_ = true; }
 
         public static void DontDestroyOnLoad(Object target) { }
 
@@ -93,7 +93,7 @@ namespace UnityEngine
         protected internal virtual Object CloneAsset()
         {
             Object clone = (Object)MemberwiseClone();
-            typeof(Object).GetField("id_", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(clone, nextId_++);
+            clone.id_ = nextId_++;
             Engine.Track(clone);
             return clone;
         }
@@ -113,7 +113,7 @@ namespace UnityEngine
     public sealed partial class GameObject : Object
     {
         internal readonly List<Component> components_ = new List<Component>();
-        private bool activeSelf_ = true;
+        internal bool activeSelf_ = true;
         private Transform transform_;
 
         public GameObject() : this("New Game Object") { }
@@ -283,7 +283,6 @@ namespace UnityEngine
             }
             destroyed_ = true;
             gameObject_.components_.Remove(this);
-            Engine.Forget(this);
         }
     }
 
@@ -312,7 +311,7 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        internal readonly List<Coroutine> coroutines_ = new List<Coroutine>();
+        internal List<Coroutine> coroutines_ = new List<Coroutine>();
         internal bool startPending_;
 
         public bool useGUILayout { get; set; } = true;
@@ -475,25 +474,25 @@ namespace UnityEngine
                 if (cc is MonoBehaviour mb)
                 {
                     mb.startPending_ = false;
-                    typeof(MonoBehaviour).GetField("coroutines_", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(mb, new List<Coroutine>());
+                    mb.coroutines_ = new List<Coroutine>();
                 }
                 copy.components_.Add(cc);
                 map[c] = cc;
             }
             foreach (Transform child in original.transform.children_) CopyObjects(child.gameObject, copy.transform, map);
             // restore the active flag without running the life cycle (the root is woken up by the caller)
-            typeof(GameObject).GetField("activeSelf_", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, original.activeSelf);
+            copy.activeSelf_ = original.activeSelf;
             return copy;
         }
 
         private static void RemapFields(object target, Type type, Dictionary<Object, Object> map)
         {
-            for (Type t = type; t != null && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+            // the engine's own base classes hold no references to remap
+            for (Type t = type; t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
             {
-                if (t.Namespace != null && t.Namespace.StartsWith("UnityEngine") && t != type && t.Assembly == typeof(Object).Assembly && t == typeof(Behaviour)) break;
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.Name == "coroutines_" || f.IsInitOnly && f.DeclaringType.Assembly == typeof(Object).Assembly) continue;
+                    if (f.IsInitOnly && f.DeclaringType.Assembly == typeof(Object).Assembly) continue;
                     f.SetValue(target, Remap(f.GetValue(target), f.FieldType, map, 0));
                 }
             }

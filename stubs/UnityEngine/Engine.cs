@@ -163,7 +163,6 @@ namespace UnityEngine
         }
 
         internal static void Track(Object o) { lock (lock_) objects_.Add(o); }
-        internal static void Forget(Object o) { }
         internal static void QueueStart(MonoBehaviour mb) { lock (lock_) starts_.Add(mb); }
         internal static void QueueDestroy(Object o) { lock (lock_) if (!destroys_.Contains(o)) destroys_.Add(o); }
 
