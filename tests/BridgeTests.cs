@@ -68,7 +68,7 @@ public class BridgeTests
         {
             // the Java side answers through UnitySendMessage("NativeShare", ...)
             foreach (string reply in new[] { "PERMISSION_GRANTED", "PERMISSION_NEVER_ASK_AGAIN", "PERMISSION_DENIED", "anything" })
-                GameObject.Find("NativeShare").SendMessage("permissionRequestCallbackInternal", reply);
+                Engine.UnitySendMessage("NativeShare", "permissionRequestCallbackInternal", reply);
         }
         finally
         {

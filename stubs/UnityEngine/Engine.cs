@@ -203,6 +203,9 @@ namespace UnityEngine
 
         public static void SetMouse(Vector3 position) { Input.mousePosition = position; }
 
+        /// <summary>A touch screen has no mouse: its input comes as touches.</summary>
+        public static void SetMousePresent(bool present) { Input.mousePresent = present; }
+
         /// <summary>Presses or releases a mouse button for the next frame.</summary>
         public static void SetMouseButton(int button, bool down) { Input.SetButton(button, down); }
 
