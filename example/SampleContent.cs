@@ -7,7 +7,9 @@
  * Server Manifest, master.unity3d (the catalogue at its dlc_version) and one bundle per folder of
  * stubs/dlc/bundles. The catalogue names each asset by its path, a sprite by "path|name". A
  * "*.strings" file (KEY=text lines) becomes the localizer's language data, its keys hashed as
- * SOLVEDEXLanguageData looks them up.
+ * SOLVEDEXLanguageData looks them up; the app gets a copy under app/Localization, from which the
+ * scene takes the startup's strings. Another source folder of the same layout may stand in for
+ * stubs/dlc.
  */
 using System;
 using System.Collections.Generic;
@@ -26,20 +28,21 @@ public static class SampleContent
 	public const string LocalizationGuid = "Assets/Localization/Localization.asset";
 
 	// Builds the content into root and returns root.
-	public static string Build(string root)
+	public static string Build(string root, string source = null)
 	{
-		string lookup = File.ReadAllText(Path.Combine(Source, "DlcLookup"));
+		source = source ?? Source;
+		string lookup = File.ReadAllText(Path.Combine(source, "DlcLookup"));
 		JsonElement newest = JsonDocument.Parse(lookup).RootElement.GetProperty("newest_dlc");
 		Uri url = new Uri(newest.GetProperty("dlc_url").GetString());
 		string server = Path.Combine(root, "web", url.Host) + url.AbsolutePath;
-		string package = Path.Combine(root, "app", "assets", "DLC");
+		string package = Path.Combine(root, "app", "assets", "DLC"), app = Directory.CreateDirectory(Path.Combine(root, "app", "Localization")).FullName;
 		Directory.CreateDirectory(Path.Combine(root, "web", "dlc-lookup.example"));
 		File.WriteAllText(Path.Combine(root, "web", "dlc-lookup.example", "DlcLookup"), lookup);
 
 		var guids = new Dictionary<string, object>();
 		var bundles = new List<object>();
 		var hashes = new Dictionary<string, object>();
-		foreach (string dir in Directory.GetDirectories(Path.Combine(Source, "bundles")).OrderBy(d => d))
+		foreach (string dir in Directory.GetDirectories(Path.Combine(source, "bundles")).OrderBy(d => d))
 		{
 			string name = Path.GetFileName(dir);
 			var entries = new Dictionary<string, byte[]>();
@@ -47,6 +50,7 @@ public static class SampleContent
 			{
 				string path = Path.GetRelativePath(dir, file).Replace('\\', '/');
 				bool strings = path.EndsWith(".strings");
+				if (strings) File.Copy(file, Path.Combine(app, Path.GetFileName(file))); // the app ships every language's startup strings
 				path = strings ? Path.ChangeExtension(path, "asset") : path;
 				entries[path] = strings ? Json(Language(Strings(file))) : File.ReadAllBytes(file);
 				foreach (string guid in path.EndsWith(".png") ? new[] { path, path + "|" + Path.GetFileNameWithoutExtension(path) } : new[] { path })

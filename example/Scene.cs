@@ -60,9 +60,8 @@ public partial class Scene
 		game.SetActive(false);
 		SOLVEDEXLocalization localization = game.AddComponent<SOLVEDEXLocalization>();
 		localization.localization = new SOLVEDEXLocalizerConfigRef { guid = SampleContent.LocalizationGuid };
-		// the app carries the strings of the startup; the others come with the content
-		localization.preloaded = Localizer(SampleContent.Strings(Path.Combine(SampleContent.Source, "bundles", "data", "Assets", "Localization", "en.strings"))
-			.Where(s => s.Key.StartsWith("STATUS_") || s.Key.StartsWith("DLC_")).ToArray());
+		// the app carries the strings of the startup in each language that it ships; the others come with the content
+		localization.preloaded = Localizer(Directory.GetFiles(Path.Combine(Application.dataPath, "Localization"), "*.strings"));
 		game.AddComponent<DLCManager>();
 		game.AddComponent<AdDataRequester>();
 		game.AddComponent<AdSupport>();
@@ -84,6 +83,10 @@ public partial class Scene
 		hud = Child(prefabs, "HUD").AddComponent<HUD>();
 		typeof(UIManager).GetField("hudPrefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ui, hud.gameObject);
 		hud.title = Child(hud.transform, "title").AddComponent<Text>();
+		FontProperties titleFont = ScriptableObject.CreateInstance<FontProperties>();
+		titleFont.fontSize = 56;
+		titleFont.color = Color.white;
+		hud.title.gameObject.AddComponent<UIFontProperties>().fontProperties = titleFont;
 		hud.menuHolder = Rect(hud.transform, "menus");
 		hud.header = Spacer("header");
 		hud.footer = Spacer("footer");
@@ -99,6 +102,8 @@ public partial class Scene
 		NavBar nav = hud.navBar = Child(hud.transform, "navBar").AddComponent<NavBar>();
 		nav.libraryButton = Button(Child(nav.transform, "library"), nav.OpenLibraryMenu).gameObject.AddComponent<BasicButton>();
 		nav.galleryButton = Button(Child(nav.transform, "gallery"), nav.OpenGalleryMenu).gameObject.AddComponent<BasicButton>();
+		Child(nav.libraryButton.transform, "label").AddComponent<UILocalizeSOLVEDEX>().key = "MENU_LIBRARY";
+		Child(nav.galleryButton.transform, "label").AddComponent<UILocalizeSOLVEDEX>().key = "MENU_GALLERY";
 		nav.dailyDrawingButton = Button(Child(nav.transform, "daily"), nav.OpenDailyMenu).gameObject.AddComponent<BasicButton>();
 		nav.dailyDrawingNotification = Child(nav.transform, "newPage");
 		Button(Child(nav.transform, "options"), nav.OpenOptionsMenu);
@@ -145,6 +150,16 @@ public partial class Scene
 		return (RectTransform)Child(parent, name).transform;
 	}
 
+	// A child that fills its parent.
+	public static RectTransform Stretched(Transform parent, string name)
+	{
+		RectTransform rect = Rect(parent, name);
+		rect.anchorMin = Vector2.zero;
+		rect.anchorMax = Vector2.one;
+		rect.sizeDelta = Vector2.zero;
+		return rect;
+	}
+
 	// A button that calls click, wired as in the editor.
 	public static Button Button(GameObject go, UnityAction click)
 	{
@@ -162,14 +177,19 @@ public partial class Scene
 		return (RectTransform)panel.transform;
 	}
 
-	static SOLVEDEXLocalizerConfig Localizer(KeyValuePair<string, string>[] strings)
+	// One language a strings file, named by the file, with the startup's keys.
+	static SOLVEDEXLocalizerConfig Localizer(string[] files)
 	{
-		SOLVEDEXLanguageData english = ScriptableObject.CreateInstance<SOLVEDEXLanguageData>();
-		english.name = "en";
-		english.hashes = strings.Select(s => SampleContent.Hash(s.Key)).ToArray();
-		english.strings = strings.Select(s => s.Value).ToArray();
 		SOLVEDEXMasterText text = ScriptableObject.CreateInstance<SOLVEDEXMasterText>();
-		text.data = new[] { english };
+		text.data = files.Select(file =>
+		{
+			KeyValuePair<string, string>[] strings = SampleContent.Strings(file).Where(s => s.Key.StartsWith("STATUS_") || s.Key.StartsWith("DLC_")).ToArray();
+			SOLVEDEXLanguageData language = ScriptableObject.CreateInstance<SOLVEDEXLanguageData>();
+			language.name = Path.GetFileNameWithoutExtension(file);
+			language.hashes = strings.Select(s => SampleContent.Hash(s.Key)).ToArray();
+			language.strings = strings.Select(s => s.Value).ToArray();
+			return language;
+		}).ToArray();
 		SOLVEDEXLocalizerConfig config = ScriptableObject.CreateInstance<SOLVEDEXLocalizerConfig>();
 		config.name = "preloaded";
 		config.mtfAll = new[] { text };

@@ -1,7 +1,7 @@
 /*
  * The drawing menu's prefab and the HUD's drawing nav bar: the brush grid that each palette copies,
  * with its brush buttons, the gradient popover with its fill buttons, and the UI camera and event
- * system that the drawing menu's zoom and drag read.
+ * system (its drag threshold set by the screen's dpi) that the drawing menu's zoom and drag read.
  */
 using System.Linq;
 using UI;
@@ -19,6 +19,7 @@ public partial class Scene
 		ui.uiCamera = Child(ui.transform, "camera").AddComponent<Camera>();
 		Child(ui.uiCamera.transform, "canvas").AddComponent<CanvasScaler>().referenceResolution = new Vector2(1080, 1920);
 		ui.eventSystem = Child(ui.transform, "eventSystem").AddComponent<EventSystem>();
+		ui.eventSystem.gameObject.AddComponent<DragFixer>();
 
 		// the page fills the menu: the earlier colours, the new fills and the outline on top
 		DrawingMenu menu = Child(prefabs, "DrawingMenu").AddComponent<DrawingMenu>();
@@ -45,8 +46,11 @@ public partial class Scene
 		grid.colorGrid = Child(grid.transform, "colors").AddComponent<GridLayoutGroup>();
 		grid.colorGrid.gameObject.AddComponent<CanvasGroup>();
 		grid.premiumButton = Button(Child(grid.transform, "premium"), grid.ShowPremiumPurchasePopup);
-		// the editor wires its button to Click(true), a call with an argument that Engine.Wire cannot hold
+		// the editor wires its button to Click(true), a call with an argument
 		BrushButton brush = Child(prefabs, "BrushButton").AddComponent<BrushButton>();
+		Button brushButton = brush.gameObject.AddComponent<Button>();
+		brushButton.targetGraphic = brush.gameObject.AddComponent<Image>();
+		Engine.Wire<bool>(brushButton.onClick, brush.Click, true);
 		brush.icon = Child(brush.transform, "icon").AddComponent<Image>();
 		brush.iconActive = Child(brush.transform, "iconActive").AddComponent<Image>();
 		brush.selectBrushSfx = new AudioClip[0];
@@ -65,11 +69,7 @@ public partial class Scene
 
 	static RawImage Layer(RawImage image, string name)
 	{
-		RawImage layer = Child(image.transform, name).AddComponent<RawImage>();
-		layer.rectTransform.anchorMin = Vector2.zero;
-		layer.rectTransform.anchorMax = Vector2.one;
-		layer.rectTransform.sizeDelta = Vector2.zero;
-		return layer;
+		return Stretched(image.transform, name).gameObject.AddComponent<RawImage>();
 	}
 
 	// The white shape that a brush's icon is filled in.

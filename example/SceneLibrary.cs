@@ -1,6 +1,7 @@
 /*
  * The library menu's prefab and the prefabs of its buttons: books (plain, featured and event),
- * group headers, pages, the buy-all and refresh buttons; and the daily page's popup.
+ * group headers, pages, the buy-all and refresh buttons, the sponsored items of the native ads; and
+ * the daily page's popup.
  */
 using UI.Menus;
 using UI.Menus.Components;
@@ -45,6 +46,12 @@ public partial class Scene
 		page.loadingSpinner = Child(page.transform, "loading");
 		menu.libraryDrawingPrefab = page.gameObject;
 
+		// the native ads' items: among the books, and among a book's pages
+		menu.adsPlacementCategoryIndex = 2;
+		menu.adsPlacementBookIndex = 1;
+		menu.libraryItemAdsPrefab = Sponsored("LibraryItemAds");
+		menu.libraryDrawingAdsPrefab = Sponsored("LibraryDrawingAds");
+
 		RefreshDailyButton refresh = Child(prefabs, "RefreshDaily").AddComponent<RefreshDailyButton>();
 		menu.refreshDailyButton = Button(refresh.gameObject, refresh.Click).gameObject;
 		menus.Add(menu.gameObject);
@@ -64,6 +71,30 @@ public partial class Scene
 		list.viewport.sizeDelta = new Vector2(1080, 1500); // the visible part of the list
 		list.content = Rect(list.viewport, "content");
 		return list;
+	}
+
+	// An ad's item: a tap reports the click; the large-image and the icon layouts in its filter.
+	GameObject Sponsored(string name)
+	{
+		SponsoredAdsButton ad = Child(prefabs, name).AddComponent<SponsoredAdsButton>();
+		((RectTransform)ad.transform).sizeDelta = new Vector2(1000, 300);
+		Button(ad.gameObject, ad.AdClicked);
+		ad.spiral = Child(ad.transform, "spiral");
+		ad.filter = Stretched(ad.transform, "filter");
+		ad.mainContent = AdsContent(ad.filter, "main");
+		ad.iconContent = AdsContent(ad.filter, "icon");
+		return ad.gameObject;
+	}
+
+	static AdsContent AdsContent(Transform parent, string name)
+	{
+		AdsContent content = Stretched(parent, name).gameObject.AddComponent<AdsContent>();
+		content.mainImage = Child(content.transform, "image").AddComponent<RawImage>();
+		content.iconImage = Child(content.transform, "icon").AddComponent<RawImage>();
+		content.title = Child(content.transform, "title").AddComponent<Text>();
+		content.description = Child(content.transform, "description").AddComponent<Text>();
+		content.callToActionText = Child(content.transform, "action").AddComponent<Text>();
+		return content;
 	}
 
 	T Book<T>(string name) where T : LibraryItemButton

@@ -31,6 +31,7 @@ public class AdsTests : IDisposable
         UnityEngine.Object.DestroyImmediate(device);   // AdSupport lets go of the events
         AndroidBridge.Replies.Clear();
         AdDataRequester.AppLoaded = false;
+        LibraryMenu.nativeAdsCategory = LibraryMenu.nativeAdsBook = null;   // the library keeps them for the process
     }
 
     void Send(string message, string param) { device.SendMessage(message, param); }
@@ -141,8 +142,8 @@ public class AdsTests : IDisposable
         Assert.Equal("100", button.iconContent.callToActionText.text);
     }
 
-    [Fact]
-    public void DrawingMenuShowsItsAdsOnlyWhenPlacedCooledDownAndNotRated()
+    // the example's game, started past the splash with the device object kept
+    static Scene StartGame()
     {
         Engine.SetMousePresent(true);
         VFS.DeleteFile("cache:dlcinfo");
@@ -151,6 +152,47 @@ public class AdsTests : IDisposable
         Assert.True(Engine.RunUntil(() => scene.splash.tapToContinue.activeSelf, 300));
         Engine.Click(scene.splash.gameObject);
         Engine.RunFrames(2);
+        return scene;
+    }
+
+    [Fact]
+    public void LibraryShowsTheNativeAdsAsSponsoredItems_ATapReportsTheClick()
+    {
+        LibraryMenu.nativeAdsCategory = LibraryMenu.nativeAdsBook = null;
+        HasPlacements();
+        AndroidBridge.Replies[Med + "getNativePlacementJson"] = a => "{\"ad_list\":[{\"id\":7,\"placement\":\"" + a[0] + "\",\"main_path\":\"m\",\"icon_path\":\"i\","
+            + "\"title\":\"Paints\",\"description\":\"d\",\"action\":\"Get\"}]}";
+        AndroidBridge.Replies[Med + "getNativeMainImgData"] = a => new Texture2D(1200, 628).EncodeToPNG();
+        AndroidBridge.Replies[Med + "getNativeIconImgData"] = a => new Texture2D(64, 64).EncodeToPNG();
+        Scene scene = StartGame();
+        Engine.UnitySendMessage("UnityAdManager", "adDidLoad", "native_category_list,fb");
+        Engine.UnitySendMessage("UnityAdManager", "adDidLoad", "native_book_list,fb");
+        NavBar nav = scene.ui.hud.navBar;
+        Assert.True(Engine.Click(nav.galleryButton.gameObject) && Engine.Click(nav.libraryButton.gameObject));
+        LibraryMenu library = Assert.IsType<LibraryMenu>(scene.ui.CurrentMenu);
+
+        // before the third book, after the buy-all
+        SponsoredAdsButton item = library.itemList.content.GetChild(3).GetComponent<SponsoredAdsButton>();
+        Assert.True(Engine.RunUntil(() => item.mainContent.title.text == "Paints", 50));
+        Assert.Equal(("Get", 1200, false), (item.mainContent.callToActionText.text, item.mainContent.mainImage.texture.width, item.spiral.activeSelf));
+        Assert.True(Engine.Click(item.gameObject));
+        Assert.Equal(Med + "reportNativeAdClick(7, native_category_list)", AndroidBridge.Calls.Last());
+
+        // in a book, each group's second place holds the ad
+        Assert.True(Engine.Click(library.itemList.content.GetComponentsInChildren<UI.Menus.Components.LibraryItemButton>().Single(b => b.label.text == "Animals").gameObject));
+        Engine.RunFrames(3);
+        SponsoredAdsButton[] pages = library.drawingList.content.GetComponentsInChildren<SponsoredAdsButton>();
+        Assert.Equal(2, pages.Length);
+        Assert.Equal(1, pages[0].transform.parent.GetSiblingIndex());
+        Assert.Equal("Paints", pages[0].mainContent.title.text);
+        Assert.True(Engine.Click(pages[0].gameObject));
+        Assert.Equal(Med + "reportNativeAdClick(7, native_book_list)", AndroidBridge.Calls.Last());
+    }
+
+    [Fact]
+    public void DrawingMenuShowsItsAdsOnlyWhenPlacedCooledDownAndNotRated()
+    {
+        Scene scene = StartGame();
         Action<Action> draw = whileOpen =>
         {
             DrawingMenu menu = scene.ui.CreateMenu<DrawingMenu>();

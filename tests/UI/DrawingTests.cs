@@ -78,7 +78,7 @@ public class DrawingTests : System.IDisposable
         Assert.Equal(before, ((Texture2D)menu.fillImage.texture).GetPixels32());
 
         // the second brush is the sunset gradient: a solid fill takes its first colour
-        Brushes[1].Click();
+        Assert.True(Engine.Click(Brushes[1].gameObject));
         Assert.Same(AllData.Instance.allPalettes.palettes[0].brushes[1], menu.currentBrush);
         Tap(menu, 12, 5);
         Tap(menu, 3, 5);

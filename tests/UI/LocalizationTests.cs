@@ -1,6 +1,8 @@
 // Localization: language choice, lookups over configs, loading through the DLC, localized labels.
 using System;
+using System.IO;
 using System.Linq;
+using UI.Menus.Components;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -87,20 +89,52 @@ public class LocalizationTests : IDisposable
         return Json(all);
     }
 
+    // The game on the sample content with German strings beside the English ones, past the splash.
+    private static Scene StartOnGermanContent(SystemLanguage device)
+    {
+        string source = TestPaths.NewFolder();
+        foreach (string file in Directory.GetFiles(SampleContent.Source, "*", SearchOption.AllDirectories))
+        {
+            string to = Path.Combine(source, Path.GetRelativePath(SampleContent.Source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(file, to);
+        }
+        string strings = Path.Combine(source, "bundles", "data", "Assets", "Localization");
+        File.WriteAllLines(Path.Combine(strings, "de.strings"), new[] { "STATUS_DLC_STARTUP=Startet", "MENU_LIBRARY=Bibliothek", "MENU_GALLERY=Galerie", "BOOK_ANIMALS=Tiere" });
+        File.WriteAllText(Path.Combine(strings, "Master.asset"), "{ \"$type\": \"SOLVEDEXMasterText\", \"data\": [\"Assets/Localization/en.asset\", \"Assets/Localization/de.asset\"] }");
+        Engine.SetLanguage(device);
+        Scene scene = StartedGame.Start(SampleContent.Build(TestPaths.NewFolder(), source), TestPaths.NewFolder());
+        Engine.Click(scene.splash.gameObject);
+        Engine.RunFrames(2);
+        return scene;
+    }
+
     [Fact]
-    public void UILocalize_SetsTextFromKeyOrOwnText_ContextBarButton_ColoursByType()
+    public void TheScene_SpeaksTheDevicesLanguageFromTheStart_ElseEnglish_ItsLabelsToo()
+    {
+        Scene scene = StartOnGermanContent(SystemLanguage.German);
+        NavBar nav = scene.ui.hud.navBar;
+        Assert.Equal("Startet", scene.statuses[0]);
+        Assert.Equal(("Bibliothek", "Galerie"), (nav.libraryButton.GetComponentInChildren<Text>().text, nav.galleryButton.GetComponentInChildren<Text>().text));
+        Assert.Contains("Tiere", scene.ui.CurrentMenu.GetComponentsInChildren<LibraryItemButton>().Select(b => b.label.text));
+
+        scene = StartOnGermanContent(SystemLanguage.French);
+        Assert.Equal(("Starting up", "Library"), (scene.statuses[0], scene.ui.hud.navBar.libraryButton.GetComponentInChildren<Text>().text));
+    }
+
+    [Fact]
+    public void UILocalize_TakesItsOwnText_ContextBarButton_ColoursByType()
     {
         Loc.addConfiguration(Config("c", Lang("en", "HI=Hello", "Own=Mine")));
-        GameObject a = new GameObject("a"), b = new GameObject("b");
-        a.AddComponent<UILocalizeSOLVEDEX>().key = "HI";
+        GameObject b = new GameObject("b");
         b.AddComponent<Text>().text = "Own";
         b.AddComponent<UILocalizeSOLVEDEX>().localize = false;
         Engine.Frame();
-        Assert.Equal(("Hello", "Mine"), (a.GetComponent<Text>().text, b.GetComponent<Text>().text));
-        Assert.Null(a.GetComponent<UILocalizeSOLVEDEX>());
+        Assert.Equal("Mine", b.GetComponent<Text>().text);
+        Assert.Null(b.GetComponent<UILocalizeSOLVEDEX>());
 
         var button = new GameObject("c").AddComponent<ContextBarButton>();
-        button.label = a.GetComponent<Text>();
+        button.label = b.GetComponent<Text>();
         button.buttonColors = new[] { Color.white, Color.red };
         button.Init(new ContextBar.ContextInfo { name = "HI", buttonType = ContextBarButton.ButtonType.DANGER });
         Assert.Equal(("Hello", Color.red), (button.label.text, button.label.color));

@@ -1,7 +1,6 @@
 // The small UI parts: layout, font, drag threshold, development objects, icon buttons, helpers.
 using DLC;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using static DlcFixture;
@@ -42,26 +41,21 @@ public class SmallPartsTests
     }
 
     [Fact]
-    public void UIFontProperties_AppliesToItsText()
-    {
-        var font = ScriptableObject.CreateInstance<FontProperties>();
-        font.fontSize = 30;
-        font.color = Color.red;
-        GameObject go = new GameObject("t");
-        go.AddComponent<UIFontProperties>().fontProperties = font;
-        Assert.Equal((30, Color.red), (go.GetComponent<Text>().fontSize, go.GetComponent<Text>().color));
-    }
-
-    [Fact]
-    public void DragFixer_ScalesThresholdWithDpi_DevelopmentOnly_RemovesItsObject()
+    public void TheScenesDragThresholdFollowsTheDpi_TheHudTitleTakesItsFont_DevelopmentOnlyRemovesItsObject()
     {
         Engine.SetScreen(1080, 1920, 440);
-        GameObject go = new GameObject("es");
-        EventSystem es = go.AddComponent<EventSystem>();
-        go.AddComponent<DragFixer>();
-        Engine.Frame();
-        Assert.Equal(12, es.pixelDragThreshold);
-        Engine.SetScreen(1080, 1920, 320);
+        try
+        {
+            Scene scene = StartedGame.Start(SampleContent.Build(TestPaths.NewFolder()), TestPaths.NewFolder());
+            Assert.Equal(6 * 440 / 210, scene.ui.eventSystem.pixelDragThreshold);
+            Engine.Click(scene.splash.gameObject);
+            Engine.RunFrames(2);
+            Assert.Equal((56, Color.white), (scene.ui.hud.title.fontSize, scene.ui.hud.title.color));
+        }
+        finally
+        {
+            Engine.SetScreen(1080, 1920, 320);
+        }
 
         GameObject dev = new GameObject("dev");
         dev.AddComponent<DevelopmentOnly>();

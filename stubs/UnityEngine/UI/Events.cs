@@ -15,6 +15,7 @@ namespace UnityEngine.Events
     {
         public Object target;
         public System.Reflection.MethodInfo method;
+        public object[] arguments; // the argument saved with the call, as the editor saves Click(true)
     }
 
     [Serializable]
@@ -30,7 +31,7 @@ namespace UnityEngine.Events
         public void Invoke()
         {
             foreach (PersistentCall c in calls_.ToArray())
-                if (c.target != null) ((UnityAction)Delegate.CreateDelegate(typeof(UnityAction), c.target, c.method))();
+                if (c.target != null) c.method.Invoke(c.target, System.Reflection.BindingFlags.DoNotWrapExceptions, null, c.arguments, null);
             foreach (UnityAction a in listeners_.ToArray()) a();
         }
     }

@@ -51,10 +51,15 @@ namespace UnityEngine
         /// Wires a listener as a scene does: it is saved with the object, so a copy made by Instantiate calls
         /// the same method on the copy of the target. The target must be a UnityEngine.Object.
         /// </summary>
-        public static void Wire(UnityEvent unityEvent, UnityAction call)
+        public static void Wire(UnityEvent unityEvent, UnityAction call) { Wire(unityEvent, call, new object[0]); }
+
+        /// <summary>Wires a call with the one argument that the scene saves with it, as the editor wires Click(true).</summary>
+        public static void Wire<T>(UnityEvent unityEvent, Action<T> call, T argument) { Wire(unityEvent, call, new object[] { argument }); }
+
+        private static void Wire(UnityEvent unityEvent, Delegate call, object[] arguments)
         {
             if (!(call.Target is Object target)) throw new ArgumentException("a wired listener needs an Object target");
-            unityEvent.calls_.Add(new PersistentCall { target = target, method = call.Method });
+            unityEvent.calls_.Add(new PersistentCall { target = target, method = call.Method, arguments = arguments });
         }
     }
 }
