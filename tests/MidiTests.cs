@@ -249,6 +249,42 @@ public class MidiTests
     }
 
     [Fact]
+    public void MetaAndSysexLengthsOver127AreReadAsVariableLength()
+    {
+        MidiFile midi = new GameObject("m").AddComponent<MidiFile>();
+        int[] body = Enumerable.Repeat((int)'c', 130).ToArray(); // length 130 is written 0x81 0x02
+        midi.readMidi(Smf.File(1, new Smf().At(0, new[] { 0xFF, 0x02, 0x81, 0x02 }.Concat(body).ToArray())
+            .At(0, new[] { 0xF0, 0x81, 0x02 }.Concat(body).ToArray()).Name("Piano").On(0, 60).Off(480, 60)));
+        Assert.Equal("Piano", midi.track(0).name());
+        Assert.Equal(new[] { (1f, 9), (479f, 8) }, midi.track(0).events_.Select(e => (e.time * 480f, e.type)));
+    }
+
+    [Fact]
+    public void ANoteStartedByASeekGetsTheFilesPitch()
+    {
+        MidiManager manager = Loaded(Song());
+        double t0 = AudioSettings.dspTime;
+        manager.AddAudioTrackInstance(new GameObject("first"), Config("Piano"), false, 1f);
+        RunTo(t0 + 1.1);
+        manager.Midi.setPitch(1.5f);
+        MidiTrack second = manager.AddAudioTrackInstance(new GameObject("second"), Config("Piano"), false, 1f);
+        Assert.Equal(1.5f, second.note_.Single().handle.pitch);
+    }
+
+    [Fact]
+    public void NewNotesSoundAtRateTimesFileTrackAndNotePitch()
+    {
+        MidiManager manager = Loaded(Song());
+        MidiTrack track = manager.AddAudioTrackInstance(new GameObject("p"), Config("Piano"), false, 1f);
+        manager.Midi.setPlayRate(2f);
+        manager.Midi.setTrackPitch(track, 1.5f);
+        Assert.True(Engine.RunUntil(() => track.note_.Count > 0, 400));
+        Assert.Equal(3f, track.note_[0].handle.pitch);
+        manager.Midi.playSound(track.trackindex, 64, 1f, 2f);
+        Assert.Equal(6f, track.note_.Last().handle.pitch);
+    }
+
+    [Fact]
     public void Format0SpreadsChannelsOverTracks()
     {
         MidiFile midi = new GameObject("m").AddComponent<MidiFile>();

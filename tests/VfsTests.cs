@@ -201,6 +201,18 @@ public class VfsTests
     }
 
     [Fact]
+    public void ZipFindMatchesWholeNamesAndWithoutABaseFolderKeepsTheirSlashes()
+    {
+        string zip = Path.Combine(TestPaths.NewFolder(), "app.zip");
+        using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            foreach (string name in new[] { "books/sea/crab1.txt", "books/sea/crab1.txt.bak", "other/pages/x.png" }) archive.CreateEntry(name);
+        ZipFileSystemDriver driver = new ZipFileSystemDriver(zip);
+        Assert.Equal(new[] { "books/sea/crab1.txt" }, driver.find("books/sea", "*.txt", true));
+        Assert.Equal(new[] { "other/pages/x.png" }, driver.find("other", "*.png", true));
+        Assert.Empty(driver.find("pages", "*.png", true));
+    }
+
+    [Fact]
     public void UncachedDriverRecordsEachOpenOncePerUpdateAndServesNoAssets()
     {
         string dir = TestPaths.NewFolder();

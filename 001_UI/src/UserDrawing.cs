@@ -121,12 +121,12 @@ public class UserDrawing : SaveDataBase
         using (var f = new System.IO.FileStream(FullSavePath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 4096, true))
         {
             byte[] bytes = texture.EncodeToPNG();
-            f.BeginWrite(bytes, 0, bytes.Length, EndWriteCallback, null);
+            f.EndWrite(f.BeginWrite(bytes, 0, bytes.Length, EndWriteCallback, null));
         }
         using (var f = new System.IO.FileStream(FullThumbPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 4096, true))
         {
             byte[] bytes = thumbnail.EncodeToPNG();
-            f.BeginWrite(bytes, 0, bytes.Length, EndWriteCallback, null);
+            f.EndWrite(f.BeginWrite(bytes, 0, bytes.Length, EndWriteCallback, null));
         }
     }
 

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UI.Menus;
 using UI.Menus.Components;
 using UI.Popups;
@@ -113,5 +115,22 @@ public class FramingTests : SavedDrawings
         Assert.Equal(popup, Popup<BasicPopup>()?.descriptionText.text);
         Assert.Equal(popup == null, AndroidBridge.Calls.Any(c => c.StartsWith(Manager + ".Share(NATIVE")));
         Assert.True(File.Exists(nav.screenshotPath));
+    }
+
+    [Fact]
+    public void ShareFromTheDrawingLeavesTheOutlineCountedForTheFraming()
+    {
+        Start(content.Value);
+        Save(301, green, 1);
+        Context(OpenGallery()[0], "Continue");
+        Engine.Frame();
+        DrawingMenu drawing = Assert.IsType<DrawingMenu>(scene.ui.CurrentMenu);
+        Assert.True(Engine.RunUntil(() => drawing.image.gameObject.activeSelf, 100));
+        Assert.True(Engine.Click(Hud.shareButton));
+        FramingMenu menu = Assert.IsType<FramingMenu>(scene.ui.CurrentMenu);
+        Assert.True(Engine.RunUntil(() => menu.image.texture != null, 100));
+        Engine.RunFrames(2);
+        var users = (Dictionary<Object, int>)typeof(ResourceHelper).GetField("users_", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ResourceHelper.Instance);
+        Assert.Equal(1, users.GetValueOrDefault(Object.FindObjectOfType<DrawingRenderer>().outlineImage.texture));
     }
 }

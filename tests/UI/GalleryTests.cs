@@ -91,6 +91,19 @@ public class GalleryTests : SavedDrawings
     }
 
     [Fact]
+    public void ADrawingOver4KBIsSavedWholeWithItsThumbnail()
+    {
+        Start(content.Value);
+        UserDrawing drawing = DrawingManager.Instance.CreateUserDrawing(AllData.page(301));
+        Texture2D texture = new Texture2D(300, 300);
+        texture.SetPixels32(Enumerable.Range(0, 90000).Select(i => new Color32((byte)i, (byte)(i / 300), (byte)(i * 7), 255)).ToArray());
+        drawing.UpdateTexture(texture);
+        DrawingManager.Instance.SaveUserDrawing(drawing);
+        Assert.Equal(texture.EncodeToPNG(), File.ReadAllBytes(drawing.FullSavePath));
+        Assert.Equal(drawing.thumbnail.EncodeToPNG(), File.ReadAllBytes(drawing.FullThumbPath));
+    }
+
+    [Fact]
     public void DeleteAsksThenRemovesTheDrawingAndItsFiles()
     {
         Start(content.Value);

@@ -86,8 +86,8 @@ public class ZipFileSystemDriver : IFileSystemDriver {
         // Our String Builder
         List<string> searchResults_ = new List<string>();
         StringBuilder regex = new StringBuilder();
-        regex.Append(BaseDir);
-        regex.Append('/');
+        regex.Append('^');
+        regex.Append(getfullPath(string.Empty));
         if (!string.IsNullOrEmpty(root)) {
             regex.Append(root);
             regex.Append('/');
@@ -108,6 +108,7 @@ public class ZipFileSystemDriver : IFileSystemDriver {
                 regex.Append(pattern[it]);
             }
         }
+        regex.Append('$');
         pattern = regex.ToString();
 
         // Compile our Regex
@@ -119,7 +120,7 @@ public class ZipFileSystemDriver : IFileSystemDriver {
             if (entry.IsFile && fileSearch.IsMatch(entry.Name)) {
                 // The "BaseDir/" prefix is stripped, so results have the same form as paths given
                 // to openFile and exists.
-                searchResults_.Add(entry.Name.Replace(BaseDir + '/', string.Empty));
+                searchResults_.Add(entry.Name.Substring(getfullPath(string.Empty).Length));
             }
         }
         return searchResults_.ToArray();

@@ -181,7 +181,7 @@ namespace UI.Menus
                 yield return null;
 
             outlineTexture = (Texture2D)spriteRequest.ResultObject;
-            ResourceHelper.Instance.TrackResource(outlineImage.texture);
+            ResourceHelper.Instance.TrackResource(outlineTexture);
 
             var pixelMapRequest = GlobalLookupManager.Instance.LoadObjectAsync<Texture>(currentPage.pixelMapRef);
             waiting = true;

@@ -366,20 +366,22 @@ namespace UnityCommon.Midi
                         {
                             if ((event_i & 0xF) == 15)
                             {
-                                int meta_event = track.midiData_[i];
-                                int meta_length = track.midiData_[i + 1];
-                                delta_offset = 2 + meta_length;
+                                int meta_event = track.midiData_[i++];
+                                int meta_length = 0;
+                                do { meta_length = (meta_length << 7) + (track.midiData_[i] & 0x7F); }
+                                while (track.midiData_[i++] >= 0x80);
+                                delta_offset = meta_length;
                                 if (meta_event == 0x51)
                                 {//set tempo
-                                    midiTempo_ = (track.midiData_[i + 2] * 65536.0f + track.midiData_[i + 3] * 256.0f + track.midiData_[i + 4]) / 1000000.0f;
+                                    midiTempo_ = (track.midiData_[i] * 65536.0f + track.midiData_[i + 1] * 256.0f + track.midiData_[i + 2]) / 1000000.0f;
                                 }
                                 else if (meta_event == 0x03)
                                 {//this is like the track name
-                                    track.name_ = Encoding.ASCII.GetString(track.midiData_, i + 2, meta_length);
+                                    track.name_ = Encoding.ASCII.GetString(track.midiData_, i, meta_length);
                                 }
                                 else if (meta_event == 0x06 && meta_length == 1)
                                 {
-                                    if (track.midiData_[i + 2] == (byte)'[')
+                                    if (track.midiData_[i] == (byte)'[')
                                     {
                                         track.loopStart_ = ((float)(time * 1.0 / quarter_));
                                         if (track.loopStart_ < loopStart_ || loopStart_ == -1.0)
@@ -387,7 +389,7 @@ namespace UnityCommon.Midi
                                             loopStart_ = track.loopStart_;
                                         }
                                     }
-                                    else if (track.midiData_[i + 2] == ']')
+                                    else if (track.midiData_[i] == ']')
                                     {
                                         track.loopEnd_ = ((float)(time * 1.0 / quarter_));
                                         if (track.loopEnd_ > loopEnd_ || loopEnd_ == -1.0)
@@ -399,7 +401,9 @@ namespace UnityCommon.Midi
                             }
                             else
                             {
-                                delta_offset = 1 + track.midiData_[i]; //sysex: its length, then its data
+                                delta_offset = 0; //sysex: its length, then its data
+                                do { delta_offset = (delta_offset << 7) + (track.midiData_[i] & 0x7F); }
+                                while (track.midiData_[i++] >= 0x80);
                             }
                         }
                         else if (runningEvent == 8)
@@ -596,6 +600,7 @@ namespace UnityCommon.Midi
                     note.handle.volume = eventVolume
                         * (track.muted_ ? 0 : track.volume_)
                         * volume_ * fade_ * instrument(track.instrumentBank_).vol;
+                    note.handle.pitch = rate_ * pitch_ * track.pitch_ * note.pitch;
                     note.handle.clip = sample;
 
                     if (dspTime > when)
@@ -867,7 +872,7 @@ namespace UnityCommon.Midi
             note.handle.volume = eventVolume
                                     * (track.muted_ ? 0 : track.volume_)
                                     * volume_ * fade_ * instrument_[track.instrumentBank_].vol;
-            note.handle.pitch = note.pitch * pitch_;
+            note.handle.pitch = rate_ * pitch_ * track.pitch_ * note.pitch;
             note.handle.clip = sample;
 			note.handle.PlayScheduled (when);
         }
@@ -883,7 +888,7 @@ namespace UnityCommon.Midi
 			note.handle.volume = eventVolume
 				* (track.muted_ ? 0 : track.volume_)
 				* volume_ * fade_ * instrument_[track.instrumentBank_].vol;
-			note.handle.pitch = note.pitch * pitch_;
+			note.handle.pitch = rate_ * pitch_ * track.pitch_ * note.pitch;
 			note.handle.clip = sample;
 			note.handle.Play();
 		}
