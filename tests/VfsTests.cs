@@ -179,16 +179,22 @@ public class VfsTests
         Assert.Equal(text, VFS.LoadStringFromFile("save", "comp", "c.json"));
     }
 
-    [Fact]
-    public void ZipDriverFindsFilesAndFoldersAndReadsEntries()
+    // A zip whose entries hold their own names.
+    private static string Zip(params string[] names)
     {
         string zip = Path.Combine(TestPaths.NewFolder(), "app.zip");
         using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
         {
-            foreach (string name in new[] { "assets/data/a.txt", "assets/data/b1.txt", "assets/data/sub/c.txt", "assets/data/d.json", "other/e.txt" })
+            foreach (string name in names)
                 using (StreamWriter writer = new StreamWriter(archive.CreateEntry(name).Open())) writer.Write(name);
         }
-        ZipFileSystemDriver driver = new ZipFileSystemDriver(zip, "assets");
+        return zip;
+    }
+
+    [Fact]
+    public void ZipDriverFindsFilesAndFoldersAndReadsEntries()
+    {
+        ZipFileSystemDriver driver = new ZipFileSystemDriver(Zip("assets/data/a.txt", "assets/data/b1.txt", "assets/data/sub/c.txt", "assets/data/d.json", "other/e.txt"), "assets");
         Assert.True(driver.exists("data/a.txt", false));
         Assert.True(driver.exists("data/sub", true));
         Assert.False(driver.exists("dat", true));
@@ -203,10 +209,7 @@ public class VfsTests
     [Fact]
     public void ZipFindMatchesWholeNamesAndWithoutABaseFolderKeepsTheirSlashes()
     {
-        string zip = Path.Combine(TestPaths.NewFolder(), "app.zip");
-        using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
-            foreach (string name in new[] { "books/sea/crab1.txt", "books/sea/crab1.txt.bak", "other/pages/x.png" }) archive.CreateEntry(name);
-        ZipFileSystemDriver driver = new ZipFileSystemDriver(zip);
+        ZipFileSystemDriver driver = new ZipFileSystemDriver(Zip("books/sea/crab1.txt", "books/sea/crab1.txt.bak", "other/pages/x.png"));
         Assert.Equal(new[] { "books/sea/crab1.txt" }, driver.find("books/sea", "*.txt", true));
         Assert.Equal(new[] { "other/pages/x.png" }, driver.find("other", "*.png", true));
         Assert.Empty(driver.find("pages", "*.png", true));

@@ -175,6 +175,15 @@ namespace UnityCommon.Midi
         }
 
 
+        // A variable-length number: 7 bits a byte, the high bit set on all but the last; i moves past it.
+        private static int readVarLength(byte[] data, ref int i)
+        {
+            int value = 0;
+            do { value = (value << 7) + (data[i] & 0x7F); }
+            while (data[i++] >= 0x80);
+            return value;
+        }
+
         private float getPlayRate()
         {
             return rate_;
@@ -343,9 +352,7 @@ namespace UnityCommon.Midi
 
                     for (int i = 0; i < track.midiData_.Length; )
                     {
-                        int delta = 0;
-                        do { delta = (delta << 7) + (track.midiData_[i] & 0x7F); }
-                        while (track.midiData_[i++] >= 0x80);
+                        int delta = readVarLength(track.midiData_, ref i);
                         time += delta;
 
                         int status = 0;
@@ -367,9 +374,7 @@ namespace UnityCommon.Midi
                             if ((event_i & 0xF) == 15)
                             {
                                 int meta_event = track.midiData_[i++];
-                                int meta_length = 0;
-                                do { meta_length = (meta_length << 7) + (track.midiData_[i] & 0x7F); }
-                                while (track.midiData_[i++] >= 0x80);
+                                int meta_length = readVarLength(track.midiData_, ref i);
                                 delta_offset = meta_length;
                                 if (meta_event == 0x51)
                                 {//set tempo
@@ -401,9 +406,7 @@ namespace UnityCommon.Midi
                             }
                             else
                             {
-                                delta_offset = 0; //sysex: its length, then its data
-                                do { delta_offset = (delta_offset << 7) + (track.midiData_[i] & 0x7F); }
-                                while (track.midiData_[i++] >= 0x80);
+                                delta_offset = readVarLength(track.midiData_, ref i); //sysex: its length, then its data
                             }
                         }
                         else if (runningEvent == 8)
