@@ -140,7 +140,7 @@ public sealed class DlcFixture : IDisposable
     }
 
     /// <summary>Loads an object by GUID through LoadObjectAsync and ManagedWait.</summary>
-    public static T Load<T>(string guid, out GlobalLookupManager.DLCError error) where T : UnityEngine.Object, new()
+    public static T Load<T>(string guid, out GlobalLookupManager.DLCError error) where T : UnityEngine.Object
     {
         bool called = false;
         T result = null;

@@ -81,6 +81,9 @@ public class DlcTests : IDisposable
         Run(Glm.UpdateDLC(5, Url, true));
         Assert.Equal(GlobalLookupManager.DLCError.RemoteManifest, Glm.error);
         Assert.Equal(new[] { (false, 1) }, fx.Ended);
+        // the packaged copy still serves its bundle
+        Run(Glm.LoadBundleAsync("a", false));
+        Assert.True(Glm.IsBundleLoaded("a"));
     }
 
     [Fact]

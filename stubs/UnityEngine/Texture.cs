@@ -16,6 +16,8 @@ namespace UnityEngine
 
     public class Texture : Object
     {
+        protected Texture() { }
+
         internal Color32[] pixels_ = new Color32[0];
 
         public int width { get; private set; }
@@ -154,7 +156,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Sprite() { }
+        private Sprite() { }
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }

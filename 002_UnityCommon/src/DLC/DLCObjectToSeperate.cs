@@ -57,7 +57,7 @@ namespace DLC
 
 
     [Serializable]
-    public class ObjectRef<T> : ObjectRefBase where T : Object, new()
+    public class ObjectRef<T> : ObjectRefBase where T : Object
     {
         public ObjectRef() { }
 

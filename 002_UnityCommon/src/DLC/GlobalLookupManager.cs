@@ -408,9 +408,10 @@ namespace DLC
         //from the appropriate location. 
         public WWW LoadFromLocalOrCacheOrDownload(string bundleName, out bool isLocal)
         {
-            // Both manifests must be loaded before this is called.
+            // Startup must have loaded the local manifest; without a server manifest (no update
+            // yet, or its download failed) the packaged copy counts as current.
             Hash128 localHash = this.localManifest.GetAssetBundleHash(bundleName);
-            Hash128 serverHash = this.serverManifest.GetAssetBundleHash(bundleName);
+            Hash128 serverHash = this.serverManifest != null ? this.serverManifest.GetAssetBundleHash(bundleName) : localHash;
 
             // For a serverOnly bundle the local hash is zeroed, so it fails to match any real
             // server hash and the server URL is used.
@@ -553,7 +554,7 @@ namespace DLC
         /// Only builds the request; nothing loads until ManagedWait is called on it. The log line
         /// reads globalData, so a catalogue must already be loaded.
         /// </summary>
-        public ObjLoadRequest<T> LoadObjectAsync<T>(ObjectRef<T> o) where T : UnityEngine.Object, new()
+        public ObjLoadRequest<T> LoadObjectAsync<T>(ObjectRef<T> o) where T : UnityEngine.Object
         {
             Log(string.Format("LoadGameObjectAsync<T>: guid={0} name={1}", o.guid, globalData.GetPath(o.guid).path));
             return new ObjLoadRequest<T>(this, o, false);
@@ -1074,7 +1075,7 @@ namespace DLC
         /// Keeps at most one outstanding object load, and only the most recently started request
         /// may deliver its result.
         /// </summary>
-        public class ObjLoadRequestManager<T> where T : UnityEngine.Object, new()
+        public class ObjLoadRequestManager<T> where T : UnityEngine.Object
         {
             private ObjLoadRequest<T> activeRequest;
 
@@ -1125,7 +1126,7 @@ namespace DLC
         /// Loads one asset by GUID. ManagedWait starts the load on the manager, and the callback
         /// receives the asset, or null together with an error.
         /// </summary>
-        public class ObjLoadRequest<T> where T : UnityEngine.Object, new()
+        public class ObjLoadRequest<T> where T : UnityEngine.Object
         {
             public delegate void LoadRequestCallback(ObjectRef<T> objref, T o);
             /// <summary>
@@ -1135,7 +1136,10 @@ namespace DLC
             public void ManagedWait(LoadRequestCallback resultCallback)
             {
                 this.resultCallback = resultCallback;
-                this.manager.coroutines.Add(this.coroutine = manager.StartCoroutine(this.WaitForLoaded()));
+                Coroutine c = manager.StartCoroutine(this.WaitForLoaded());
+                // An unknown GUID ends the load before StartCoroutine returns: nothing to track.
+                if (this.error != DLCError.UnbundledReference)
+                    this.manager.coroutines.Add(this.coroutine = c);
             }
 
             private LoadRequestCallback resultCallback;
