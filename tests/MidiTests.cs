@@ -323,5 +323,7 @@ public class MidiTests
         Assert.Equal("C4", Sounding(track));
         Assert.Equal(2, piano.GetComponentsInChildren<AudioSource>(true).Length
             + manager.gameObject.GetComponentsInChildren<AudioSource>(true).Length); // reused, not made anew
+        manager.Midi.stopTrackSounds(track);
+        Assert.Empty(piano.GetComponentsInChildren<AudioSource>(true));
     }
 }

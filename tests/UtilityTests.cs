@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using DLC;
@@ -29,12 +30,13 @@ public class UtilityTests
         public string text;
         public Inner inner;
     }
+    private class Bag { public List<string> words; public Hashtable table; public Bag next; public int[] values; public IList<int> items; }
 
     [Fact]
     public void WordFilterFlagsAListedLineCaseInsensitively()
     {
         WordFilter filter = new GameObject("filter").AddComponent<WordFilter>();
-        filter.wordsFile = new TextAsset("darn\nfoo.*bar");
+        filter.wordsFile = new TextAsset("darn\n\nfoo.*bar");
         Assert.False(filter.IsBadString("darn"));
         Engine.Frame();
         Assert.Same(filter, WordFilter.Instance);
@@ -94,6 +96,19 @@ public class UtilityTests
         Assert.NotNull(sample.table);
         Assert.NotNull(sample.inner);
         Assert.Null(sample.next);
+    }
+
+    [Fact]
+    public void DeepObjectCompareReadsStringsByValueAndPlainDictionaries_RandomizeStopsAtItsOwnType()
+    {
+        Bag a = new Bag { words = new List<string> { "ab" }, table = new Hashtable { { "k", "x" } } };
+        Bag b = new Bag { words = new List<string> { "ac" }, table = new Hashtable { { "k", "y" } } };
+        new DeepObjectCompare().compare("bags", a, b);
+        Assert.Contains("Log: bags error: 2 mismatches of 5", Engine.Logs);
+        Bag filled = new Bag();
+        new DeepObjectCompare().randomize(filled);
+        Assert.Equal((0, null), (filled.values.Length, filled.next));
+        Assert.NotNull(filled.words);
     }
 
     [Fact]

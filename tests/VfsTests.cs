@@ -75,6 +75,8 @@ public class VfsTests
         Write(alias + ":sub/b.txt", "created");
         Assert.Equal("created", File.ReadAllText(Path.Combine(newer, "sub", "b.txt")));
         Assert.False(File.Exists(Path.Combine(older, "sub", "b.txt")));
+        using (Stream stream = VFS.OpenFile(alias + ":c.txt", FileMode.OpenOrCreate)) Assert.NotNull(stream);
+        Assert.True(File.Exists(Path.Combine(newer, "c.txt")));
     }
 
     [Fact]
@@ -200,6 +202,10 @@ public class VfsTests
         Assert.False(driver.exists("dat", true));
         Assert.False(driver.exists("e.txt", false));
         Assert.Equal("assets/data/sub/c.txt", Read(driver.openFile("data/sub/c.txt", FileMode.Open)));
+        Stream live = driver.openFile("data/d.json", FileMode.Open);
+        Assert.True(driver.exists("data/a.txt", false)); // checks and other streams leave the live one's archive open
+        driver.openFile("data/a.txt", FileMode.Open).Dispose();
+        Assert.Equal("assets/data/d.json", Read(live));
         Assert.Equal(new[] { "data/a.txt", "data/b1.txt" }, driver.find("data", "*.txt", false).OrderBy(f => f));
         Assert.Equal(new[] { "data/a.txt", "data/b1.txt", "data/sub/c.txt" }, driver.find("data", "*.txt", true).OrderBy(f => f));
         Assert.Equal(new[] { "data/b1.txt" }, driver.find("data", "b?.txt", false));

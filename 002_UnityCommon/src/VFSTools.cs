@@ -25,11 +25,13 @@ public class VFSTools {
 
     public static string getSaveDir(bool external = false)
     {
-        AndroidJavaClass actClass = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
+        using (AndroidJavaClass actClass = new AndroidJavaClass("com.unity3d.player.UnityPlayer"))
         // The current Unity activity is passed as the first argument, so the Java side receives it
         // along with the external flag.
-        AndroidJavaObject activity = actClass.GetStatic<AndroidJavaObject>("currentActivity");
-        return callAndroidFunction<string>("getSaveDir", new object[] { activity, external });
+        using (AndroidJavaObject activity = actClass.GetStatic<AndroidJavaObject>("currentActivity"))
+        {
+            return callAndroidFunction<string>("getSaveDir", new object[] { activity, external });
+        }
     }
 
     private static void initAndroid()

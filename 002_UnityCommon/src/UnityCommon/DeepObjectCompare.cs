@@ -3,7 +3,7 @@
  * a mismatch total, and can also fill an object with random test values. compare resets the shared
  * counter and visited map, then deepCompare walks the fields that getAllFields yields, recursing
  * into class fields and collection elements. randomize walks the same field set, allocating null
- * class fields before recursing into them.
+ * class fields, none of a type already being filled, before recursing into them.
  */
 using UnityEngine;
 using System.Collections;
@@ -26,6 +26,10 @@ namespace UnityCommon
 		/// with; it is null outside compare.
 		/// </summary>
 		Dictionary<object, object> visited;
+		/// <summary>
+		/// The types randomize is filling, outermost first.
+		/// </summary>
+		List<System.Type> filling = new List<System.Type>();
 
 		public DeepObjectCompare ()
 		{
@@ -50,8 +54,8 @@ namespace UnityCommon
 				SOLVEDEXDebug.Log ("type mismatch for object at  " + header + ":  " + ob1.GetType().Name + " vs " + ob2.GetType ().Name);
 				return 1;
 			}
-			// simple non-object types just get compared directly
-			if (ob1.GetType ().IsValueType) {
+			// simple non-object types and strings just get compared directly
+			if (ob1.GetType ().IsValueType || ob1 is string) {
 				if (ob1.Equals (ob2)) {
 					return 0;
 				}
@@ -105,21 +109,24 @@ namespace UnityCommon
 						// values are stored separately
 						System.Collections.IDictionary id1 = info.GetValue(ob1) as System.Collections.IDictionary;
 						System.Collections.IDictionary id2 = info.GetValue(ob2) as System.Collections.IDictionary;
-						// Only keys of the first dictionary are visited; a key missing from the
-						// second leaves val2 null, which deepCompare reports as a null mismatch
-						// unless val is also null.
+						// A key missing from the second leaves val2 null, which deepCompare
+						// reports as a null mismatch unless val is also null; keys only the second
+						// holds are compared against null the same way.
 						System.Collections.IDictionaryEnumerator ienum1 = id1.GetEnumerator();
 						while (ienum1.MoveNext()) {
 							object val = ienum1.Value;
 							object val2 = null;
 							if (id2.Contains(ienum1.Key)) {
 								// found a matching key, compares the values
-								System.Type iface = info.GetValue(ob1).GetType().GetInterface("IDictionary`2");
-								MethodInfo meth = iface.GetMethod("get_Item");
-								val2 = meth.Invoke(id2, new object[] { ienum1.Key });
+								val2 = id2[ienum1.Key];
 
 							}
 							result += deepCompare(header + info.Name + ".", val, val2);
+						}
+						foreach (object key in id2.Keys) {
+							if (!id1.Contains(key)) {
+								result += deepCompare(header + info.Name + ".", null, id2[key]);
+							}
 						}
 					} else {
 						int index = 0;
@@ -222,6 +229,7 @@ namespace UnityCommon
 
 		public void randomize (object ob1, System.Type t, System.Type ignoreType)
 		{
+			filling.Add(t);
 			foreach (FieldInfo info in getAllFields(t)) {
 				if (info.FieldType.IsValueType) {
 					if (info.FieldType.IsAssignableFrom (typeof(int))) {
@@ -245,9 +253,14 @@ namespace UnityCommon
 				if (info.FieldType.IsAssignableFrom (typeof(string))) {
 					info.SetValue(ob1, rand.Next().ToString());
 				} else if (typeof(System.Collections.IEnumerable).IsAssignableFrom(info.FieldType)) {
-					// Each collection field is replaced with a new empty instance, which needs a
-					// concrete type with a parameterless constructor.
-					info.SetValue(ob1, System.Activator.CreateInstance(info.FieldType));
+					// Each collection field is replaced with a new empty instance: an empty array, or
+					// for a concrete type one from its parameterless constructor. A field typed as an
+					// interface or abstract class keeps its value.
+					if (info.FieldType.IsArray) {
+						info.SetValue(ob1, System.Array.CreateInstance(info.FieldType.GetElementType(), 0));
+					} else if (!info.FieldType.IsAbstract) {
+						info.SetValue(ob1, System.Activator.CreateInstance(info.FieldType));
+					}
 					object new_list = null;
 					if (typeof(System.Collections.IDictionary).IsAssignableFrom(info.FieldType)) {
 					} else 
@@ -263,12 +276,18 @@ namespace UnityCommon
 						continue;
 					}
 					if (info.GetValue(ob1) == null) {
+						// an empty field of a type being filled further up stays empty; allocating it
+						// would recurse without end
+						if (filling.Contains(info.FieldType)) {
+							continue;
+						}
 						// this is an easier way of allocating an object without requiring null constructors
 						info.SetValue(ob1, System.Runtime.Serialization.FormatterServices.GetUninitializedObject(info.FieldType));
 					}
 					randomize(info.GetValue(ob1), info.FieldType, ignoreType);
 				}
 			}
+			filling.RemoveAt(filling.Count - 1);
 		}			
 
 		public void compare (string message, object p1, object p2, System.Type t = null)

@@ -52,9 +52,12 @@ public class FileSystem {
                         return driver.openFile(file, mode);
                     }
                 }
-                // No driver reported the file, so the switch falls through and the method returns
-                // null.
-                break;
+                // No driver reported the file: Open returns null, and OpenOrCreate creates it in the
+                // newest driver.
+                if (mode == FileMode.Open) {
+                    break;
+                }
+                goto default;
             default:
                 if (drivers_.Count > 0) {
                     return drivers_[drivers_.Count - 1].openFile(file, mode);

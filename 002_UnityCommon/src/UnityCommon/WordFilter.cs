@@ -23,8 +23,11 @@ public class WordFilter : SingletonBehaviour<WordFilter> {
 
         string line;
         while ((line = reader.ReadLine()) != null) {
-            // Each line is used as a regular expression. A blank line yields an empty pattern that
-            // matches every string.
+            // Each line is used as a regular expression. A blank line is skipped, since its empty
+            // pattern would match every string.
+            if (string.IsNullOrWhiteSpace(line)) {
+                continue;
+            }
             patterns.Add(new Regex(line, RegexOptions.Singleline | RegexOptions.IgnoreCase));
         }
     }

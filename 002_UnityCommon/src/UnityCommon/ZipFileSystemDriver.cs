@@ -2,7 +2,7 @@
  * Serves read-only files from a zip archive, such as the Android application package, under an
  * optional folder prefix inside it. The archive is opened only for the length of each operation
  * and closed again. The exception is openFile, which leaves it open until the returned stream is
- * disposed; that stream's disposal closes it. Delete operations do nothing, and asset loading
+ * disposed; the last user to finish closes it. Delete operations do nothing, and asset loading
  * always yields null. find turns a wildcard pattern into a regular expression over entry names.
  */
 using UnityEngine;
@@ -20,8 +20,9 @@ public class ZipFileSystemDriver : IFileSystemDriver {
     public string Root { get; private set; }
     public string BaseDir { get; private set; }
 
-    // Handled File
+    // Handled File, and how many loads still hold it
     private ZipFile zipFile_;
+    private int users_;
 
     // Constructor
     public ZipFileSystemDriver(string root, string baseDir="") {
@@ -64,6 +65,10 @@ public class ZipFileSystemDriver : IFileSystemDriver {
         // The mode is ignored; every open reads. The archive stays loaded until the wrapping
         // stream below is disposed, because unload would close the entry stream's source.
         ZipEntry entry = zipFile_.GetEntry(getfullPath(file));
+        if (entry == null) {
+            unload();
+            return null;
+        }
         return new ZippedFilesStream(this, zipFile_.GetInputStream(entry));
     }
 
@@ -123,6 +128,7 @@ public class ZipFileSystemDriver : IFileSystemDriver {
                 searchResults_.Add(entry.Name.Substring(getfullPath(string.Empty).Length));
             }
         }
+        unload();
         return searchResults_.ToArray();
     }
 
@@ -146,10 +152,12 @@ public class ZipFileSystemDriver : IFileSystemDriver {
             // openFile stream reuses that handle.
             zipFile_ = new ZipFile(Root);
         }
+        users_++;
     }
 
+    // Each load is matched by one unload; the last one closes the archive.
     private void unload() {
-        if (zipFile_ != null) {
+        if (zipFile_ != null && --users_ == 0) {
             zipFile_.Close();
             zipFile_ = null;
         }
@@ -168,10 +176,11 @@ public class ZipFileSystemDriver : IFileSystemDriver {
         protected override void Dispose(bool disposing) {
             base.Dispose(disposing);
 
-            if (disposing) {
-                // Disposing the stream closes the whole archive through the owning driver. Any
-                // other open stream on the same driver is closed too.
+            if (disposing && zfs_ != null) {
+                // Disposing the stream releases its hold on the archive once; the archive closes
+                // when no other stream or call still uses it.
                 zfs_.unload();
+                zfs_ = null;
             }
         }
 

@@ -776,7 +776,7 @@ namespace UnityCommon.Midi
         {
             for (int i = 0; i < track.note_.Count; i++)
             {
-                track.note_[i].handle.Stop();
+                i = deleteNote(track, i); //stops it and returns it to the pool
             }
             track.note_.Clear();
         }

@@ -226,8 +226,8 @@ namespace UnityCommon.Midi
 		{
 			int trackIndex = this.midi.findTrack( trackName );
 			
-			// Only an index greater than zero returns a track; anything else returns null.
-			if ( trackIndex > 0 )
+			// A track found at any index, the first included, is returned; a missing name gives null.
+			if ( trackIndex >= 0 )
 			{
 				return this.midi.track( trackIndex );
 			}
