@@ -105,6 +105,7 @@ public class DLCManager : MonoBehaviour
 				// to let the user know what went wrong
 			}
 		}
+		dlcRequest.Dispose();
 
 		DoStatusUpdate("STATUS_DLC_UPDATE");
 		yield return StartCoroutine(GlobalLookupManager.Instance.UpdateDLC(dlcRevision, dlcUrl, true));

@@ -13,7 +13,7 @@ public class DragFixer : MonoBehaviour {
     {
         //ue5 5 inch 1080p monitor has DPI of 440. Incresing th ebase PPI to 210 since
         //even if we're on 1080p, people will still have it held in their hands 
-        dragTH = baseTH * (int)Screen.dpi / basePPI;
+        dragTH = baseTH * (int)(Screen.dpi > 0 ? Screen.dpi : basePPI) / basePPI;
 
         EventSystem es = GetComponent<EventSystem>();
 

@@ -392,9 +392,12 @@ public class FramingNavBar : MonoBehaviour
             {
                 if (objSharingManagerClass != null)
                 {
-                    objSharingManagerInstance = objSharingManagerClass.CallStatic<AndroidJavaObject>("instance");
-                    objSharingManagerInstance.Call("setContext", unityObj);
-                    return objSharingManagerInstance.Call<bool>("PlatformExist", platformStr);
+                    using (unityObj)
+                    using (objSharingManagerInstance = objSharingManagerClass.CallStatic<AndroidJavaObject>("instance"))
+                    {
+                        objSharingManagerInstance.Call("setContext", unityObj);
+                        return objSharingManagerInstance.Call<bool>("PlatformExist", platformStr);
+                    }
                 }
             }
         }

@@ -48,6 +48,8 @@ public class IndirectLayoutElement : MonoBehaviour {
 		if (layoutElement == null)
 			return;
 
+		self = gameObject.GetComponent<RectTransform>();
+		other = layoutElement.GetComponent<RectTransform>();
 		Canvas.ForceUpdateCanvases();
 
 		UpdateLayout();

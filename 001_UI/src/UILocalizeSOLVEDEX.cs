@@ -23,7 +23,7 @@ public class UILocalizeSOLVEDEX : MonoBehaviour
 		SOLVEDEXLocalization instance = SingletonBehaviour<SOLVEDEXLocalization>.Instance;
 		Text lbl = GetComponent<Text>();
 
-		if (!localize && string.IsNullOrEmpty(key) && lbl != null) {
+		if (localize && string.IsNullOrEmpty(key) && lbl != null) {
 			key = lbl.text;
 		}
 

@@ -97,6 +97,28 @@ public class AdsTests : IDisposable
             Assert.False(done.keepWaiting || done.HasAd() || done.GetAd() != null);
     }
 
+    [Fact]
+    public void DeviceCallsDeleteTheStringsTheyPass()
+    {
+        // the stand-in numbers its references in turn: no string made between the two marks may stay live
+        IntPtr mark = AndroidJNI.NewStringUTF("mark");
+        UnityAdManager.GetMediationData("u", new Dictionary<string, string> { ["k"] = "v" });
+        UnityAdManager.GetNewsListData("u", "p", new Dictionary<string, string>());
+        UnityAdManager.LoadPlacement("p");
+        UnityAdManager.ShowPlacement("p");
+        UnityAdManager.IsPlacementLoaded("p");
+        UnityAdManager.HasPlacement("p");
+        UnityAdManager.CompleteAction("n", "a");
+        AndroidBridge.Replies[Med + "getNativePlacementJson"] = a => "{\"ad_list\":[]}";
+        UnityAdManager.GetNativeAdPlacement("p");
+        NativeAd ad = new NativeAd("{\"id\":1,\"placement\":\"p\"}", null, null);
+        ad.reportImpression();
+        ad.reportClick();
+        IntPtr end = AndroidJNI.NewStringUTF("mark");
+        for (IntPtr p = mark + 1; p < end; p++)
+            Assert.IsNotType<string>(AndroidJNIHelper.ConvertFromJNIArray<object>(p));
+    }
+
     static AdsContent Content(SponsoredAdsButton button)
     {
         AdsContent content = Child<AdsContent>(button);   // 100 x 100

@@ -128,7 +128,7 @@ public class LocalizationTests : IDisposable
         Loc.addConfiguration(Config("c", Lang("en", "HI=Hello", "Own=Mine")));
         GameObject b = new GameObject("b");
         b.AddComponent<Text>().text = "Own";
-        b.AddComponent<UILocalizeSOLVEDEX>().localize = false;
+        b.AddComponent<UILocalizeSOLVEDEX>();
         Engine.Frame();
         Assert.Equal("Mine", b.GetComponent<Text>().text);
         Assert.Null(b.GetComponent<UILocalizeSOLVEDEX>());

@@ -36,6 +36,14 @@ public class SmallPartsTests
         other.anchorMax = other.offsetMax = Vector2.one;
         Engine.Frame();
         Assert.Equal(other.rect, rt.rect);
+
+        // a target given after Start, as in the editor: followed from the next frame
+        var late = new GameObject("l").AddComponent<IndirectLayoutElement>();
+        late.transform.SetParent(parent.transform);
+        Engine.Frame();
+        late.layoutElement = indirect.layoutElement;
+        Engine.Frame();
+        Assert.Equal(other.rect, ((RectTransform)late.transform).rect);
         self.SetActive(false);
         Assert.False(target.activeSelf);
     }

@@ -129,4 +129,15 @@ public class StoreTests : IDisposable
         Assert.True(AllData.Instance.allPalettes.palettes.All(p => p.Unlocked()));
         Assert.DoesNotContain(library.itemList.content.GetComponentsInChildren<Button>(), b => b.GetComponent<LibraryItemButton>() == null);
     }
+
+    [Fact]
+    public void AnAddedProductJoinsTheListAndItsJson()
+    {
+        string list = Resources.Load<TextAsset>("unityiapInventory.json").text;
+        UnityIAPConfiguration configuration = new UnityIAPConfiguration(javax.json.JsonReader.createReader(list).readObject());
+        PurchasableItem item = configuration.AddItem();
+        Assert.Same(item, configuration.getItemById(item.Id));
+        javax.json.JsonArray json = configuration.toJson().getJsonArray("inventory");
+        Assert.Equal(item.Id, json.getJsonObject(json.size() - 1).getString("id"));
+    }
 }

@@ -97,6 +97,7 @@ namespace UnityIAP
 				newItems = new List<PurchasableItem>();
 			}
 			newItems.Add(item);
+			inventory.Add(item);
 			return item;
 		}
 		

@@ -12,6 +12,7 @@ namespace ads
     {
         public static UnityAdManager Instance;
         private static float gameVolume = 1.0f;
+        private static bool adShown;
 
         #region static implementation
         // Raised when get tapjoy points action completes
@@ -202,6 +203,8 @@ namespace ads
 				args [1].l = AndroidJNI.NewStringUTF (paramsToSend);
                 args [2].z = autoClearOldData;
 				AndroidJNI.CallStaticVoidMethod (obj, methodID, args);
+				AndroidJNI.DeleteLocalRef (args [0].l);
+				AndroidJNI.DeleteLocalRef (args [1].l);
 				AndroidJNI.DeleteLocalRef (cls);
 				AndroidJNI.DeleteLocalRef (obj);
             }
@@ -222,6 +225,7 @@ namespace ads
 				jvalue[] args = new jvalue[1];
 				args [0].l = AndroidJNI.NewStringUTF (placement);
 				result = AndroidJNI.CallStaticStringMethod (obj, methodID, args);
+				AndroidJNI.DeleteLocalRef (args [0].l);
 				AndroidJNI.DeleteLocalRef (cls);
 				AndroidJNI.DeleteLocalRef (obj);	
 			}
@@ -245,7 +249,9 @@ namespace ads
                 if (resultPtr != IntPtr.Zero)
                 {
                     result = AndroidJNIHelper.ConvertFromJNIArray<byte[]>(resultPtr);
+                    AndroidJNI.DeleteLocalRef(resultPtr);
                 }
+				AndroidJNI.DeleteLocalRef (args [0].l);
 	    		AndroidJNI.DeleteLocalRef (cls);
                 AndroidJNI.DeleteLocalRef (obj);
             }
@@ -270,7 +276,9 @@ namespace ads
                 if (resultPtr != IntPtr.Zero)
                 {
                     result = AndroidJNIHelper.ConvertFromJNIArray<byte[]>(resultPtr);
+                    AndroidJNI.DeleteLocalRef(resultPtr);
                 }
+                AndroidJNI.DeleteLocalRef(args[0].l);
                 AndroidJNI.DeleteLocalRef(cls);
                 AndroidJNI.DeleteLocalRef(obj);
             }
@@ -293,6 +301,7 @@ namespace ads
                 args [0].i = id;
                 args [1].l = AndroidJNI.NewStringUTF(placement);
                 AndroidJNI.CallStaticVoidMethod (obj, methodID, args);
+                AndroidJNI.DeleteLocalRef (args [1].l);
                 AndroidJNI.DeleteLocalRef (cls);
                 AndroidJNI.DeleteLocalRef (obj);
             }
@@ -313,6 +322,7 @@ namespace ads
                 args [0].i = id;
                 args [1].l = AndroidJNI.NewStringUTF(placement);
                 AndroidJNI.CallStaticVoidMethod (obj, methodID, args);
+                AndroidJNI.DeleteLocalRef (args [1].l);
                 AndroidJNI.DeleteLocalRef (cls);
                 AndroidJNI.DeleteLocalRef (obj);
             }
@@ -336,6 +346,9 @@ namespace ads
 				args [2].l = AndroidJNI.NewStringUTF (paramsToSend);
                 args [3].z = autoClearOldData;
 				AndroidJNI.CallStaticVoidMethod (obj, methodID, args);
+				AndroidJNI.DeleteLocalRef (args [0].l);
+				AndroidJNI.DeleteLocalRef (args [1].l);
+				AndroidJNI.DeleteLocalRef (args [2].l);
 				AndroidJNI.DeleteLocalRef (cls);
 				AndroidJNI.DeleteLocalRef (obj);
             }
@@ -376,6 +389,8 @@ namespace ads
 				args [0].l = AndroidJNI.NewStringUTF (placement);
 				args [1].l = AndroidJNI.NewStringUTF (extraDataForNetwork);
 				AndroidJNI.CallStaticVoidMethod (obj, methodID, args);
+				AndroidJNI.DeleteLocalRef (args [0].l);
+				AndroidJNI.DeleteLocalRef (args [1].l);
 	    		AndroidJNI.DeleteLocalRef (cls);
 	    		AndroidJNI.DeleteLocalRef (obj);
             }
@@ -400,6 +415,8 @@ namespace ads
 				args [2].z = requireLoad;
 				args [3].z = requireLoadingIndicator;
 				AndroidJNI.CallStaticVoidMethod (obj, methodID, args);
+				AndroidJNI.DeleteLocalRef (args [0].l);
+				AndroidJNI.DeleteLocalRef (args [1].l);
 	    		AndroidJNI.DeleteLocalRef (cls);
 	    		AndroidJNI.DeleteLocalRef (obj);
             }
@@ -419,6 +436,7 @@ namespace ads
 				jvalue[] args = new jvalue[1];
 				args [0].l = AndroidJNI.NewStringUTF (placement);
 				bool loaded = AndroidJNI.CallStaticBooleanMethod (obj, methodID, args);
+				AndroidJNI.DeleteLocalRef (args [0].l);
 				AndroidJNI.DeleteLocalRef (cls);
 				AndroidJNI.DeleteLocalRef (obj);
 				return loaded;
@@ -442,6 +460,7 @@ namespace ads
 				jvalue[] args = new jvalue[1];
 				args [0].l = AndroidJNI.NewStringUTF (placement);
 				bool has = AndroidJNI.CallStaticBooleanMethod (obj, methodID, args);
+				AndroidJNI.DeleteLocalRef (args [0].l);
 				AndroidJNI.DeleteLocalRef (cls);
 				AndroidJNI.DeleteLocalRef (obj);
 				return has;
@@ -465,6 +484,8 @@ namespace ads
 				args [0].l = AndroidJNI.NewStringUTF (reportType);
 				args [1].l = AndroidJNI.NewStringUTF (placement);
 				AndroidJNI.CallStaticVoidMethod (obj, methodID, args);
+				AndroidJNI.DeleteLocalRef (args [0].l);
+				AndroidJNI.DeleteLocalRef (args [1].l);
 				AndroidJNI.DeleteLocalRef (cls);
 				AndroidJNI.DeleteLocalRef (obj);
             }
@@ -485,6 +506,8 @@ namespace ads
 				args [0].l = AndroidJNI.NewStringUTF (network);
 				args [1].l = AndroidJNI.NewStringUTF (action);
 				AndroidJNI.CallStaticVoidMethod (obj, methodID, args);
+				AndroidJNI.DeleteLocalRef (args [0].l);
+				AndroidJNI.DeleteLocalRef (args [1].l);
 				AndroidJNI.DeleteLocalRef (cls);
     			AndroidJNI.DeleteLocalRef (obj);
             }
@@ -563,7 +586,9 @@ namespace ads
         private void adDidFail (string param)
         {
             SOLVEDEXDebug.Log("ad did fail: " + param);
-            AudioListener.volume = gameVolume;
+            if (adShown)
+                AudioListener.volume = gameVolume;
+            adShown = false;
             var tokens = param.Split(',');
             if (onAdDidFail != null)
                 onAdDidFail (tokens[0], tokens[1], string.Empty);
@@ -584,6 +609,7 @@ namespace ads
             SOLVEDEXDebug.Log("ad did show: " + param);
             gameVolume = AudioListener.volume;
             AudioListener.volume = 0.0f;
+            adShown = true;
             var tokens = param.Split(',');
             if (onAdDidShow != null)
                 onAdDidShow (tokens[0], tokens[1], string.Empty);
@@ -594,6 +620,7 @@ namespace ads
         {
             SOLVEDEXDebug.Log("ad did dismiss: " + param);
             AudioListener.volume = gameVolume;
+            adShown = false;
             var tokens = param.Split(',');
             if (onAdDidDismiss != null)
                 onAdDidDismiss (tokens[0], tokens[1], string.Empty);

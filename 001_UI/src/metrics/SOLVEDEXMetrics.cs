@@ -53,6 +53,9 @@ namespace metrics {
             AndroidJNI.CallStaticVoidMethod(class_obj_ref, method_id, parameters);
             AndroidJNI.DeleteLocalRef(parameters[1].l);
             AndroidJNI.DeleteLocalRef(parameters[2].l);
+            context.Dispose();
+            currentActivity.Dispose();
+            unityPlayerCls.Dispose();
 
             AndroidJNI.DeleteLocalRef(class_obj);
             AndroidJNI.DeleteLocalRef(class_obj_ref);
