@@ -27,6 +27,9 @@ namespace UnityEngine
         private static readonly Dictionary<IntPtr, object> refs_ = new Dictionary<IntPtr, object>();
         private static long next_ = 0x1000;
 
+        /// <summary>How many Java strings are held by live references.</summary>
+        public static int LiveStrings { get { lock (refs_) return refs_.Values.Count(v => v is string); } }
+
         internal static IntPtr Ref(object o)
         {
             if (o == null) return IntPtr.Zero;

@@ -100,8 +100,7 @@ public class AdsTests : IDisposable
     [Fact]
     public void DeviceCallsDeleteTheStringsTheyPass()
     {
-        // the stand-in numbers its references in turn: no string made between the two marks may stay live
-        IntPtr mark = AndroidJNI.NewStringUTF("mark");
+        int live = AndroidBridge.LiveStrings;
         UnityAdManager.GetMediationData("u", new Dictionary<string, string> { ["k"] = "v" });
         UnityAdManager.GetNewsListData("u", "p", new Dictionary<string, string>());
         UnityAdManager.LoadPlacement("p");
@@ -114,9 +113,7 @@ public class AdsTests : IDisposable
         NativeAd ad = new NativeAd("{\"id\":1,\"placement\":\"p\"}", null, null);
         ad.reportImpression();
         ad.reportClick();
-        IntPtr end = AndroidJNI.NewStringUTF("mark");
-        for (IntPtr p = mark + 1; p < end; p++)
-            Assert.IsNotType<string>(AndroidJNIHelper.ConvertFromJNIArray<object>(p));
+        Assert.Equal(live, AndroidBridge.LiveStrings);
     }
 
     static AdsContent Content(SponsoredAdsButton button)
