@@ -81,6 +81,7 @@ public class DrawingRenderer : MonoBehaviour
 		{
 			Destroy(renderTexture);
 		}
+		Destroy(image.material);
 		ResourceHelper.Instance.ReleaseResource(outlineImage.texture);
 	}
 }

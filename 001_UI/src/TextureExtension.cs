@@ -23,7 +23,8 @@ public static class TextureExtension
 			float a1 = (1 - tc.a);
 			float a2 = (a + a1 * bc.a);
 			var final = tc * a + bc * bc.a * a1;
-			final /= a2;
+			if(a2 > 0)
+				final /= a2;
 			final.a = a2;
 			finalC[i] = final;
 		}

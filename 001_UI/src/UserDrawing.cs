@@ -118,22 +118,26 @@ public class UserDrawing : SaveDataBase
             System.IO.Directory.CreateDirectory(dirName);
         }
 
-        using (var f = new System.IO.FileStream(FullSavePath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 4096, true))
+        try
         {
-            byte[] bytes = texture.EncodeToPNG();
-            f.EndWrite(f.BeginWrite(bytes, 0, bytes.Length, EndWriteCallback, null));
+            using (var f = new System.IO.FileStream(FullSavePath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 4096, true))
+            {
+                byte[] bytes = texture.EncodeToPNG();
+                f.EndWrite(f.BeginWrite(bytes, 0, bytes.Length, null, null));
+            }
+            using (var f = new System.IO.FileStream(FullThumbPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 4096, true))
+            {
+                byte[] bytes = thumbnail.EncodeToPNG();
+                f.EndWrite(f.BeginWrite(bytes, 0, bytes.Length, null, null));
+            }
         }
-        using (var f = new System.IO.FileStream(FullThumbPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 4096, true))
+        catch (System.IO.IOException e)
         {
-            byte[] bytes = thumbnail.EncodeToPNG();
-            f.EndWrite(f.BeginWrite(bytes, 0, bytes.Length, EndWriteCallback, null));
+            // not saved: the next save writes it again
+            dirty = true;
+            UnityEngine.Debug.LogError("Failed to save drawing " + FullSavePath + "\n" + e.Message);
         }
-    }
-
-
-    private void EndWriteCallback(IAsyncResult e)
-    {
-        if (e.IsCompleted)
+        finally
         {
             saving = false;
         }
@@ -147,13 +151,14 @@ public class UserDrawing : SaveDataBase
             yield break;
 
         UnityEngine.WWW www = new UnityEngine.WWW("file://" + info.FullName);
-        while(www.progress != 1)
+        while(!www.isDone)
         {
             yield return new UnityEngine.WaitForEndOfFrame();
         }
         yield return www;
         texture = www.texture;
         texture.name = "user_texture (" + info.Name + ")";
+        www.Dispose();
     }
     public IEnumerator LoadThumbnailAsync()
     {
@@ -169,6 +174,7 @@ public class UserDrawing : SaveDataBase
         yield return www;
         thumbnail = www.texture;
         thumbnail.name = "user_thumbnail (" + info.Name + ")";
+        www.Dispose();
     }
 
     public void UnloadImage()

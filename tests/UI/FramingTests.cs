@@ -118,19 +118,29 @@ public class FramingTests : SavedDrawings
     }
 
     [Fact]
-    public void ShareFromTheDrawingLeavesTheOutlineCountedForTheFraming()
+    public void ShareFromTheDrawingLeavesTheOutlineCountedForTheFraming_LeavingWhileItLoadsReleasesIt()
     {
         Start(content.Value);
         Save(301, green, 1);
+        var users = (Dictionary<Object, int>)typeof(ResourceHelper).GetField("users_", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ResourceHelper.Instance);
+        GalleryDrawingButton[] buttons = OpenGallery();
+        int galleryCount = users.Values.Sum();
+        Context(buttons[0], "Continue");
+        DrawingMenu drawing = null;
+        Assert.True(Engine.RunUntil(() => !buttons[0] && (drawing = scene.ui.CurrentMenu as DrawingMenu) != null && users.Values.Sum() == galleryCount, 100));
+        Assert.False(drawing.image.gameObject.activeSelf);
+        Hud.Back();
+        Engine.RunFrames(3);
+        Assert.Equal(galleryCount, users.Values.Sum());
+
         Context(OpenGallery()[0], "Continue");
         Engine.Frame();
-        DrawingMenu drawing = Assert.IsType<DrawingMenu>(scene.ui.CurrentMenu);
+        drawing = Assert.IsType<DrawingMenu>(scene.ui.CurrentMenu);
         Assert.True(Engine.RunUntil(() => drawing.image.gameObject.activeSelf, 100));
         Assert.True(Engine.Click(Hud.shareButton));
         FramingMenu menu = Assert.IsType<FramingMenu>(scene.ui.CurrentMenu);
         Assert.True(Engine.RunUntil(() => menu.image.texture != null, 100));
         Engine.RunFrames(2);
-        var users = (Dictionary<Object, int>)typeof(ResourceHelper).GetField("users_", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ResourceHelper.Instance);
         Assert.Equal(1, users.GetValueOrDefault(Object.FindObjectOfType<DrawingRenderer>().outlineImage.texture));
     }
 }

@@ -674,8 +674,12 @@ namespace UI.Menus
                 Destroy(coloredTexture);
             }
 
-            ResourceHelper.Instance.ReleaseResource(outlineImage.texture);
+            ResourceHelper.Instance.ReleaseResource(outlineTexture);
             Resources.UnloadAsset(pixelLookupTexture);
+
+            UnityAdManager.onAdDidLoad -= onAdDidLoad;
+            UnityAdManager.onAdDidFail -= onAdDidFail;
+            UnityAdManager.onAdDidDismiss -= onAdDidDismiss;
 
             this.userDrawing.UnloadImage();
             this.userDrawing.UnloadThumbnail();

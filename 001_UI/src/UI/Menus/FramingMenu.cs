@@ -154,10 +154,12 @@ public void Init(UserDrawing drawing)
 
 		void OnDestroy()
 		{
-			ResourceHelper.Instance.ReleaseResource(drawingRenderer.frame);
-			ResourceHelper.Instance.ReleaseResource(drawingRenderer.image.material.GetTexture("_Texture2"));
 			if(drawingRenderer != null)
+			{
+				ResourceHelper.Instance.ReleaseResource(drawingRenderer.frame.sprite);
+				ResourceHelper.Instance.ReleaseResource(drawingRenderer.image.material.GetTexture("_Texture2"));
 				Destroy(drawingRenderer.gameObject);
+			}
 			if(outputTex != null)
                 Destroy(outputTex);
 
