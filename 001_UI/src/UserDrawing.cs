@@ -128,16 +128,23 @@ public class UserDrawing : SaveDataBase
             using (var f = new System.IO.FileStream(FullThumbPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 4096, true))
             {
                 byte[] bytes = thumbnail.EncodeToPNG();
-                f.EndWrite(f.BeginWrite(bytes, 0, bytes.Length, null, null));
+                // saving ends once the last write has
+                f.EndWrite(f.BeginWrite(bytes, 0, bytes.Length, EndWriteCallback, null));
             }
         }
         catch (System.IO.IOException e)
         {
             // not saved: the next save writes it again
             dirty = true;
+            saving = false;
             UnityEngine.Debug.LogError("Failed to save drawing " + FullSavePath + "\n" + e.Message);
         }
-        finally
+    }
+
+
+    private void EndWriteCallback(IAsyncResult e)
+    {
+        if (e.IsCompleted)
         {
             saving = false;
         }
