@@ -48,8 +48,12 @@ public class IndirectLayoutElement : MonoBehaviour {
 		if (layoutElement == null)
 			return;
 
-		self = gameObject.GetComponent<RectTransform>();
-		other = layoutElement.GetComponent<RectTransform>();
+		// a target given after Start has its references taken here, once
+		if (other == null)
+		{
+			self = gameObject.GetComponent<RectTransform>();
+			other = layoutElement.GetComponent<RectTransform>();
+		}
 		Canvas.ForceUpdateCanvases();
 
 		UpdateLayout();
