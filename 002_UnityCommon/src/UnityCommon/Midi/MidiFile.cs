@@ -156,7 +156,7 @@ namespace UnityCommon.Midi
         
         private double getEventAbsoluteTime(int track)
         {
-            return soundStartTime_.stuff / 44100.0 + (combinedTempo_ * tracks_[track].currentEvent_.time - MIDI_DELAY);
+            return soundStartTime_.samples / 44100.0 + (combinedTempo_ * tracks_[track].currentEvent_.time - MIDI_DELAY);
         }
 
         public int tracks()

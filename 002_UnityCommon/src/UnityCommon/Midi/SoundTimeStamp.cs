@@ -5,22 +5,22 @@ namespace UnityCommon.Midi
 {
     public struct SoundTimeStamp
     {
-        public long stuff;
+        public long samples;
 
         public SoundTimeStamp(long samples)
         {
-            stuff = samples;
+            this.samples = samples;
         }
 
         public SoundTimeStamp getFutureStamp(long samples)
         {
-            return new SoundTimeStamp(stuff + samples);
+            return new SoundTimeStamp(this.samples + samples);
         }
 
         //samples from this stamp to a later one
         public long timeDifference(SoundTimeStamp later)
         {
-            return later.stuff - stuff;
+            return later.samples - this.samples;
         }
     }
 }
