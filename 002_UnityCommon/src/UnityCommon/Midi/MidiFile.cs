@@ -950,7 +950,7 @@ namespace UnityCommon.Midi
             }
         }
         [AdvancedInspector.Inspect]
-        public int MicrosecondsPerQuarterNote
+        public int TicksPerQuarterNote
         {
             get
             {
