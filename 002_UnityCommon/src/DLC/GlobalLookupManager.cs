@@ -597,9 +597,7 @@ namespace DLC
 
             // Builds a jar:file URL into the assets/DLC folder inside the application package,
             // with bundle names appended by the callers.
-            string dataPath = Application.dataPath + "!/assets/DLC/";
-            string url = "jar:file://" + dataPath;
-            return url;
+            return "jar:file://" + Application.dataPath + "!/assets/DLC/";
         }
 
 

@@ -244,7 +244,7 @@ namespace UnityCommon
 						info.SetValue (ob1, 0.1f*rand.Next());
 					} else 	
 					if (info.FieldType.IsAssignableFrom (typeof(bool))) {
-						info.SetValue (ob1, ((rand.Next() & 1)> 0) ? true : false);
+						info.SetValue (ob1, (rand.Next() & 1) > 0);
 					} else 	
 					if (info.FieldType.IsAssignableFrom (typeof(string))) {
 						info.SetValue (ob1, rand.Next().ToString());
@@ -260,14 +260,6 @@ namespace UnityCommon
 						info.SetValue(ob1, System.Array.CreateInstance(info.FieldType.GetElementType(), 0));
 					} else if (!info.FieldType.IsAbstract) {
 						info.SetValue(ob1, System.Activator.CreateInstance(info.FieldType));
-					}
-					object new_list = null;
-					if (typeof(System.Collections.IDictionary).IsAssignableFrom(info.FieldType)) {
-					} else 
-					if (typeof(System.Collections.IList).IsAssignableFrom(info.FieldType)) {
-					}
-					if (new_list != null) {
-						randomize(new_list, new_list.GetType(), ignoreType);
 					}
 				} else 
 				if (info.FieldType.IsClass) {

@@ -145,8 +145,7 @@ namespace UnityCommon.Midi
 
         public float getEventRelativeTime(MidiTrack track)
         {
-            int track_index = track.trackindex;
-            return getEventRelativeTime(track_index);
+            return getEventRelativeTime(track.trackindex);
         }
 
         private float getEventRelativeTime(int track)
@@ -461,13 +460,13 @@ namespace UnityCommon.Midi
                             //pitch wheel
                         }
 
-                        if (firstEvent_ > (float)(time * 1.0f / quarter_))
+                        if (firstEvent_ > time * 1.0f / quarter_)
                         {
-                            firstEvent_ = (float)(time * 1.0f / quarter_);
+                            firstEvent_ = time * 1.0f / quarter_;
                         }
-                        if (lastEvent_ < (float)(time * 1.0f / quarter_))
+                        if (lastEvent_ < time * 1.0f / quarter_)
                         {
-                            lastEvent_ = (float)(time * 1.0f / quarter_);
+                            lastEvent_ = time * 1.0f / quarter_;
                         }
                         i += delta_offset;
                     }
@@ -674,7 +673,7 @@ namespace UnityCommon.Midi
 			//tick the fade if it's on
 			if(fade_speed_ != 0.0f)
 			{
-				fade_ += (float) (fade_speed_ * lastUpdatedTime_.timeDifference(time)) / 44100.0f;
+				fade_ += fade_speed_ * lastUpdatedTime_.timeDifference(time) / 44100.0f;
 				if(((fade_speed_ > 0.0f) == (fade_ >= fadeTarget_))
 				    )
 				{
@@ -725,9 +724,7 @@ namespace UnityCommon.Midi
 
         public void oldTick()
         {
-            var num_tracks = tracks_.Count;
-
-            for (int j = num_tracks, i = 0; i < j; i++)
+            for (int j = tracks_.Count, i = 0; i < j; i++)
             {
                 MidiTrack track = tracks_[i];
                 int event_count = track.events_.Count;
@@ -748,8 +745,6 @@ namespace UnityCommon.Midi
                     else if (track.currentEvent_.type == 8)
                     {
                         int note = track.currentEvent_.param1;
-                        float pitch = Mathf.Pow(2.0f, (note - 72) / 12.0f);
-                        pitch = 1.0f;
                         for (int k = 0; k < track.note_.Count; k++)
                         {
                             if (track.note_[k].handle.clip == instrument_[track.instrumentBank_].sample[note] //only this note's sound
@@ -921,7 +916,7 @@ namespace UnityCommon.Midi
         {
             get
             {
-                return 60 / (combinedTempo_ / 1);
+                return 60 / combinedTempo_;
             }
         }
         [AdvancedInspector.Inspect]
