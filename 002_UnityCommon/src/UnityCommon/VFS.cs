@@ -387,7 +387,7 @@ public static class VFS {
                         byte[] header = reader.ReadBytes(4);
                         if (header.Length < 4) throw new EndOfStreamException();
                         // Reading four bytes from a file shorter than four bytes returns a shorter
-                        // array. The index check then throws, and the catch turns it into a null
+                        // array. The length check then throws, and the catch turns it into a null
                         // result, including for an empty legacy file.
                         if (header[0] == COMP_HEADER[0] && 
                             header[1] == COMP_HEADER[1] && 
