@@ -16,7 +16,7 @@ public struct AlphaSpriteRef
 	public SpriteRef sprite;
 	public TextureRef alpha;
 
-	public bool IsNull { get { return ((ObjectRefBase)sprite == null || string.IsNullOrEmpty(sprite.guid)); } }
+	public bool IsNull { get { return (sprite == null || string.IsNullOrEmpty(sprite.guid)); } }
 
 	public void load(Component watchObject, Action<AlphaSprite> cb)
 	{
@@ -31,12 +31,12 @@ public struct AlphaSpriteRef
 
 		// Copied to a local because lambdas inside a struct cannot capture its instance fields.
 		var loc_alpha = alpha;
-		GlobalLookupManager.ObjLoadRequest<Sprite> cpreq = UnityCommon.Singleton.SingletonBehaviour<GlobalLookupManager>.Instance.LoadObjectAsync<Sprite>(sprite);
-		cpreq.ManagedWait((objref, s) => {
+		GlobalLookupManager.ObjLoadRequest<Sprite> spriteRequest = UnityCommon.Singleton.SingletonBehaviour<GlobalLookupManager>.Instance.LoadObjectAsync<Sprite>(sprite);
+		spriteRequest.ManagedWait((objref, s) => {
 			if (s != null) {
-				if ((ObjectRefBase)loc_alpha != null && !string.IsNullOrEmpty(loc_alpha.guid)) {
-					GlobalLookupManager.ObjLoadRequest<Texture> preq = UnityCommon.Singleton.SingletonBehaviour<GlobalLookupManager>.Instance.LoadObjectAsync<Texture>(loc_alpha);
-					preq.ManagedWait((textureObjref, a) => {
+				if (loc_alpha != null && !string.IsNullOrEmpty(loc_alpha.guid)) {
+					GlobalLookupManager.ObjLoadRequest<Texture> alphaRequest = UnityCommon.Singleton.SingletonBehaviour<GlobalLookupManager>.Instance.LoadObjectAsync<Texture>(loc_alpha);
+					alphaRequest.ManagedWait((textureObjref, a) => {
 						// A failed alpha load still delivers the sprite alone.
 						if (((!watching || watchObject != null) && a != null))
 							cb(new AlphaSprite(s, a));
