@@ -102,11 +102,11 @@ namespace UI.Menus
 
             if (currentPage.GetState() == ColoringBookPage.PageState.FREE || currentPage.GetState() == ColoringBookPage.PageState.UNLOCKED)
             {
-                if (UnityAdManager.HasPlacement("enter_drawing") && ColouringBookAdManager.Instance.CanShowAd("enter_drawing"))
+                if (UnityAdManager.HasPlacement(ColouringBookAdManager.ENTER_DRAWING_PLACEMENT) && ColouringBookAdManager.Instance.CanShowAd(ColouringBookAdManager.ENTER_DRAWING_PLACEMENT))
                 {
                     UnityAdManager.onAdDidLoad += onAdDidLoad;
                     UnityAdManager.onAdDidFail += onAdDidFail;
-                    ColouringBookAdManager.Instance.RequestAd("enter_drawing", true);
+                    ColouringBookAdManager.Instance.RequestAd(ColouringBookAdManager.ENTER_DRAWING_PLACEMENT, true);
                 }
                 else
                 {
@@ -408,9 +408,9 @@ namespace UI.Menus
             }
             else
             {
-                if (UnityAdManager.HasPlacement("rate_the_app") && ColouringBookAdManager.Instance.LocalAdData.RatedApp == 0)
+                if (UnityAdManager.HasPlacement(ColouringBookAdManager.RATE_APP_PLACEMENT) && ColouringBookAdManager.Instance.LocalAdData.RatedApp == 0)
                 {
-                    UnityAdManager.ShowPlacement("rate_the_app", String.Empty, false);
+                    UnityAdManager.ShowPlacement(ColouringBookAdManager.RATE_APP_PLACEMENT, String.Empty, false);
                 }
             }
         }
@@ -504,7 +504,7 @@ namespace UI.Menus
                     if (dragDistance >= UIManager.Instance.eventSystem.pixelDragThreshold)
                     {
                         dragging = true;
-                        image.transform.localPosition = (Vector3)(uiToLocal(new Vector3(touchOne.position.x, touchOne.position.y, 100f)) + (Vector2)offset);
+                        image.transform.localPosition = uiToLocal(new Vector3(touchOne.position.x, touchOne.position.y, 100f)) + (Vector2)offset;
                         FitImageToBounds();
                     }
                     break;
@@ -528,8 +528,7 @@ namespace UI.Menus
                 if(touch.phase == TouchPhase.Began){
                     initialTouchInBounds = true;
                     RectTransform rectTransform = GetComponent<RectTransform>();
-                    Vector2 checkPos = touch.position;
-                    if(!RectTransformUtility.RectangleContainsScreenPoint(rectTransform, checkPos, GetComponentInParent<Camera>())){
+                    if(!RectTransformUtility.RectangleContainsScreenPoint(rectTransform, touch.position, GetComponentInParent<Camera>())){
                         initialTouchInBounds = false;
                     }
                 }
@@ -573,13 +572,13 @@ namespace UI.Menus
                 }
                 else if (Input.GetMouseButton(0))
                 {
-                    Vector3 v2 = uiToLocal(new Vector3(Input.mousePosition.x, Input.mousePosition.y, 100f)) + (Vector2)offset;
-                    float dragDistance = (v2 - image.transform.localPosition).magnitude;
+                    Vector3 newPosition = uiToLocal(new Vector3(Input.mousePosition.x, Input.mousePosition.y, 100f)) + (Vector2)offset;
+                    float dragDistance = (newPosition - image.transform.localPosition).magnitude;
 
                     if (dragDistance > 1f)
                     {
                         dragging = true;
-                        image.transform.localPosition = v2;
+                        image.transform.localPosition = newPosition;
                         FitImageToBounds();
                     }
                 }
@@ -643,7 +642,7 @@ namespace UI.Menus
                             if (currentZoom != prev)
                             {
                                 Vector2 v2ImageScreenPoint = UIManager.Instance.uiCamera.WorldToScreenPoint(image.transform.position);
-                                Vector3 v2Movement = (Vector3)((v2ImageScreenPoint - curTouchMidPoint) * (deltaMagnitudeDiff - 1) * additionalZoomScaler);
+                                Vector3 v2Movement = (v2ImageScreenPoint - curTouchMidPoint) * (deltaMagnitudeDiff - 1) * additionalZoomScaler;
 
                                 image.transform.localPosition += v2Movement;
                                 image.transform.localScale = new Vector3(currentZoom, currentZoom, currentZoom);
@@ -654,7 +653,7 @@ namespace UI.Menus
 
                             prevTouchDeltaMag = curTouchDeltaMag;
                             prevTouchMidPoint = curTouchMidPoint;
-                            image.transform.localPosition = (Vector3)(uiToLocal(new Vector3(curTouchMidPoint.x, curTouchMidPoint.y, 100f)) + (Vector2)offset);
+                            image.transform.localPosition = uiToLocal(new Vector3(curTouchMidPoint.x, curTouchMidPoint.y, 100f)) + (Vector2)offset;
                             FitImageToBounds();
                         }
                     }
@@ -704,10 +703,10 @@ namespace UI.Menus
 
             if (currentPage.GetState() == ColoringBookPage.PageState.FREE || currentPage.GetState() == ColoringBookPage.PageState.UNLOCKED)
             {
-                if (UnityAdManager.HasPlacement("exit_drawing") && ColouringBookAdManager.Instance.CanShowAd("exit_drawing"))
+                if (UnityAdManager.HasPlacement(ColouringBookAdManager.EXIT_DRAWING_PLACEMENT) && ColouringBookAdManager.Instance.CanShowAd(ColouringBookAdManager.EXIT_DRAWING_PLACEMENT))
                 {
-                    ColouringBookAdManager.Instance.RequestAd("exit_drawing", false);
-                    UnityAdManager.ShowPlacement("exit_drawing", String.Empty, false);
+                    ColouringBookAdManager.Instance.RequestAd(ColouringBookAdManager.EXIT_DRAWING_PLACEMENT, false);
+                    UnityAdManager.ShowPlacement(ColouringBookAdManager.EXIT_DRAWING_PLACEMENT, String.Empty, false);
                 }
             }
 
@@ -715,7 +714,7 @@ namespace UI.Menus
         }
 
          void OnApplicationPause(bool pauseStatus) {
-            if (pauseStatus == true) {
+            if (pauseStatus) {
                 // going to the background
                 // log DrawingPaused and all data....
                 Dictionary<string, string> extraData = new Dictionary<string, string>()

@@ -182,7 +182,7 @@ public void Init(UserDrawing drawing)
 			if (DrawingDirty) {
 				Publish ();
 				var tempfile = File.Create (UIManager.Instance.hud.framingNavBar.screenshotPath);
-				var bytes = outputTex.EncodeToJPG (100);;
+				var bytes = outputTex.EncodeToJPG (100);
 				var writer = new BinaryWriter (tempfile);
 				writer.Write (bytes);
 				tempfile.Close ();

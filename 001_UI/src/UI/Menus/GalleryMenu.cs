@@ -105,10 +105,10 @@ namespace UI.Menus {
 					RectTransform button = drawingButtons[i].GetComponent<RectTransform> ();
 					Vector3[] corners = new Vector3[4];
 					button.GetWorldCorners(corners);
-					Vector3 bottomLeft = drawingList.viewport.transform.InverseTransformPoint(corners[1]);
-					Vector3 topRight = drawingList.viewport.transform.InverseTransformPoint(corners[3]);
+					Vector3 topLeft = drawingList.viewport.transform.InverseTransformPoint(corners[1]);
+					Vector3 bottomRight = drawingList.viewport.transform.InverseTransformPoint(corners[3]);
 					
-					if(viewportRect.Contains(bottomLeft) || viewportRect.Contains(topRight))
+					if(viewportRect.Contains(topLeft) || viewportRect.Contains(bottomRight))
 					{
 						//this button is visible
 						drawingButtons[i].Load();

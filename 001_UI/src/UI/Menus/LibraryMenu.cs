@@ -393,7 +393,7 @@ namespace UI.Menus
 
 						GameObject todaysPageGridHolder = new GameObject("grid");
 						todaysPageGridHolder.transform.SetParent(drawingList.content, false);
-						var todaysPageGrid = CreateButtonGrid(todaysPageGridHolder);
+						CreateButtonGrid(todaysPageGridHolder);
 
 						//create todays drawing if it's available
 						var o = GameObject.Instantiate(libraryDrawingPrefab);
@@ -428,7 +428,7 @@ namespace UI.Menus
 
 						GameObject unlockedGridHolder = new GameObject("grid");
 						unlockedGridHolder.transform.SetParent(drawingList.content, false);
-						var unlockedGrid = CreateButtonGrid(unlockedGridHolder);
+						CreateButtonGrid(unlockedGridHolder);
 
 						for(int k=0; k<pages.Count; k++)
 						{
@@ -574,7 +574,7 @@ namespace UI.Menus
 		{
 			if(button.IsUnlocked())
 			{
-				var newHour = new ContextBar.ContextInfo()
+				var newDrawing = new ContextBar.ContextInfo()
 				{
 					name = "BUTTON_NEW",
 					action = delegate()
@@ -637,7 +637,7 @@ namespace UI.Menus
 					options.Add(resume);
 					options.Add(share);
 				}
-				options.Add(newHour);
+				options.Add(newDrawing);
 
 				if(options.Count == 1)
 				{

@@ -96,8 +96,8 @@ namespace UI.Menus.Components
 		public void Init(Brush brush) {
 			this.brush = brush;
 			if(brush is BrushSolidColor) {
-				BrushSolidColor brush2 = (BrushSolidColor)brush;
-				icon.color = brush2.color;
+				BrushSolidColor solidBrush = (BrushSolidColor)brush;
+				icon.color = solidBrush.color;
 				iconActive.color = icon.color;
 			}
 			else if(brush is BrushGradientColor) {

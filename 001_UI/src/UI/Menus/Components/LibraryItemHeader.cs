@@ -34,7 +34,7 @@ namespace UI.Menus.Components
 			GetComponent<LayoutElement>().preferredHeight = label.preferredHeight;
 			UpdateLockedState();
 
-			if(group != null && group.Unlocked() == false)
+			if(group != null && !group.Unlocked())
 			{
 				UnityIAPHandler.Instance.OnPurchaseComplete -= OnPurchaseComplete;
 				UnityIAPHandler.Instance.OnPurchaseComplete += OnPurchaseComplete;
