@@ -60,8 +60,8 @@ public class AdDataRequester : MonoBehaviour
 			mediationExpiry = DateTime.UtcNow.AddMilliseconds (AD_FREQUENCY);
 			updateMediationParams ();
 			RequestingMediation = true;
-			string placement = "0";
-			UnityAdManager.GetMediationData (placement, mediationParams, string.Empty, true);
+			string userID = "0";
+			UnityAdManager.GetMediationData (userID, mediationParams, string.Empty, true);
 		}
 	}
 

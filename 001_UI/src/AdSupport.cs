@@ -46,8 +46,7 @@ public class AdSupport : MonoBehaviour
 	void OnAdDidShow (string placement, string network, string eventName)
 	{
 		// A network named "xyz" produces the event "_IMPRESSION_XYZ".
-		string networkId = "_IMPRESSION_" + network.ToUpper ();
-		SOLVEDEXTenjin.SendEvent (networkId);
+		SOLVEDEXTenjin.SendEvent ("_IMPRESSION_" + network.ToUpper ());
 		MetricsManager.LogAdEvent (EventNames.AD_SHOW, placement, network, eventName);
 	}
 

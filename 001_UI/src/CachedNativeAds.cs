@@ -11,14 +11,14 @@ using UnityEngine.Events;
 
 public class CachedNativeAds : CustomYieldInstruction
 {
-    private string nativeMarketName;
+    private string placementName;
     private UnityAction onLoadAction;
 	private List<NativeAd> nativeAds;
     private int nativeAdCount = 0;
 
     public CachedNativeAds(string name)
     {
-        nativeMarketName = name;
+        placementName = name;
     }
 
     public override bool keepWaiting {
@@ -38,8 +38,8 @@ public class CachedNativeAds : CustomYieldInstruction
         onLoadAction = loadAction;
         UnityAdManager.onAdDidLoad += onAdDidLoad;
         UnityAdManager.onAdDidFail += onAdDidFail;
-        if (!Initialized () && UnityAdManager.HasPlacement (nativeMarketName)) {
-            UnityAdManager.LoadPlacement (nativeMarketName);
+        if (!Initialized () && UnityAdManager.HasPlacement (placementName)) {
+            UnityAdManager.LoadPlacement (placementName);
         } else {
             FinishLoading ();
         }
@@ -92,8 +92,8 @@ public class CachedNativeAds : CustomYieldInstruction
     {
         // Events for other placements are ignored. If no placement object comes back, the list
         // stays null and FinishLoading replaces it with an empty one.
-        if (placement.Equals (nativeMarketName)) {
-			NativeAdPlacement p = UnityAdManager.GetNativeAdPlacement (nativeMarketName);
+        if (placement.Equals (placementName)) {
+			NativeAdPlacement p = UnityAdManager.GetNativeAdPlacement (placementName);
 			if (p != null) {
 				nativeAds = p.getAds ();
 			}
@@ -104,7 +104,7 @@ public class CachedNativeAds : CustomYieldInstruction
 
     private void onAdDidFail (string placement, string network, string eventName)
     {
-        if (placement.Equals (nativeMarketName)) {
+        if (placement.Equals (placementName)) {
             FinishLoading ();
         }
     }

@@ -89,11 +89,11 @@ public class SOLVEDEXLocalization : SingletonBehaviour<SOLVEDEXLocalization>
 
 		List<string> languages = new List<string>();
 		for( int i = 0; i < config.MTFs.Length; i++ ) {
-			SOLVEDEXMasterText bullshit = config.MTFs[i];
-			for( int j = 0, jlen = bullshit.data.Length; j < jlen; j++ ){
-				if (!languages.Contains (bullshit.data [j].name))
+			SOLVEDEXMasterText masterText = config.MTFs[i];
+			for( int j = 0, jlen = masterText.data.Length; j < jlen; j++ ){
+				if (!languages.Contains (masterText.data [j].name))
 				{
-					languages.Add(bullshit.data[j].name);
+					languages.Add(masterText.data[j].name);
 				}
 			}
 		}

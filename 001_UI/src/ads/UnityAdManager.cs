@@ -151,23 +151,17 @@ namespace ads
             byte[] mainImgData = getNativeAdMainImg(placement);
             byte[] iconImgData = getNativeAdIconImg(placement);
             Debug.Log("json = " + json);
-            NativeAdPlacement newNativeAdPlacement = new NativeAdPlacement(json,mainImgData,iconImgData);
-
-            return newNativeAdPlacement;
+            return new NativeAdPlacement(json,mainImgData,iconImgData);
 		}
         
         public static void SendImpression (NativeAd ad)
         {
-            int id = ad.id;
-            string placement = ad.placementName;
-            sendNativeAdImpression (id, placement);
+            sendNativeAdImpression (ad.id, ad.placementName);
         }
         
         public static void SendClick (NativeAd ad)
         {
-            int id = ad.id;
-            string placement = ad.placementName;
-            sendNativeAdClick(id, placement);
+            sendNativeAdClick(ad.id, ad.placementName);
         }
         
         // Requests the current news list
