@@ -182,7 +182,7 @@ public static class TextureExtension
                 continue;
 
             var xC = ((x0) - startX);
-            var yC = ((y0) - startY) -0;
+            var yC = ((y0) - startY);
 
             float val = 0;
             if (gradientType == DrawingUtils.FillType.RADIAL || gradientType == DrawingUtils.FillType.RADIAL_REVERSE)
@@ -227,17 +227,16 @@ public static class TextureExtension
     private static byte[] _FloodFillAreaPixels(Texture2D texture, int startX, int startY, byte[] maskColors)
     {
         int textureWidth = texture.width;
-        int textureHeight = texture.height;
 
         byte[] baseColors = new byte[maskColors.Length];
         System.Array.Copy(maskColors, baseColors, maskColors.Length);
 
         byte[] result = new byte[maskColors.Length];
-        Queue<int> stack = new Queue<int>();
-        stack.Enqueue(startY * textureWidth + startX);
-        while (stack.Count > 0)
+        Queue<int> queue = new Queue<int>();
+        queue.Enqueue(startY * textureWidth + startX);
+        while (queue.Count > 0)
         {
-            int index = stack.Dequeue();
+            int index = queue.Dequeue();
 
             byte c1 = 0;
             byte c2 = 0;
@@ -251,13 +250,13 @@ public static class TextureExtension
 
                     int up = current + textureWidth;
                     if (c1 != 0xFF && baseColors[up] == 0xFF)
-                        stack.Enqueue(up);
+                        queue.Enqueue(up);
                     result[up] = 0xFF;
                     c1 = baseColors[up];
 
                     int down = current - textureWidth;
                     if (c2 != 0xFF && baseColors[down] == 0xFF)
-                        stack.Enqueue(down);
+                        queue.Enqueue(down);
                     result[down] = 0xFF;
                     c2 = baseColors[down];
                 }
@@ -280,13 +279,13 @@ public static class TextureExtension
                     baseColors[current] = 0x01;
                     int up = current + textureWidth;
                     if (c1 != 0xFF && baseColors[up] == 0xFF)
-                        stack.Enqueue(up);
+                        queue.Enqueue(up);
                     result[up] = 0xFF;
                     c1 = baseColors[up];
 
                     int down = current - textureWidth;
                     if (c2 != 0xFF && baseColors[down] == 0xFF)
-                        stack.Enqueue(down);
+                        queue.Enqueue(down);
                     result[down] = 0xFF;
                     c2 = baseColors[down];
                 }
@@ -306,7 +305,6 @@ public static class TextureExtension
     private static Rect _FloodFillAreaRect(Texture2D texture, byte[] coloredPixels, int startX, int startY, byte[] maskColors)
     {
         int textureWidth = texture.width;
-        int textureHeight = texture.height;
 
         Rect rect = new Rect();
         rect.xMin = startX;
