@@ -64,7 +64,7 @@ public class BrushGradientColor : Brush
 		// brush.color after Init.
 		if (fillType == DrawingUtils.FillType.SOLID)
 		{
-			TextureExtension.FloodFillArea(texture, texturePixelCols, brushPixels, brushPosX, brushPosY, (Color32)gradient.Evaluate (0), history, originaltexturePixelCols);
+			TextureExtension.FloodFillArea(texture, texturePixelCols, brushPixels, brushPosX, brushPosY, gradient.Evaluate (0), history, originaltexturePixelCols);
 		}
 		else
 		{

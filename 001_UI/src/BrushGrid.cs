@@ -74,7 +74,7 @@ public class BrushGrid : MonoBehaviour
 		List<Brush> brushes = p.GetAllBrushes();
 		for (int i = 0; i < brushes.Count; i++)
 		{
-			var go = GameObject.Instantiate(brushPrefab) as GameObject;
+			var go = GameObject.Instantiate(brushPrefab);
 			go.transform.SetParent(colorGrid.transform, false);
 			go.transform.localScale = Vector3.one;
 			var brushButton = go.GetComponent<BrushButton>();

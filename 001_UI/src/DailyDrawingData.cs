@@ -91,8 +91,7 @@ public class DailyDrawingData
 			string hours = remaining.Hours.ToString("00");
 			string minutes = remaining.Minutes.ToString("00");
 			string seconds = remaining.Seconds.ToString("00");
-			string final = string.Format(SOLVEDEXLocalization.Instance.getString("NEXT_FREE_IMAGE"), hours, minutes, seconds);
-			return final;
+			return string.Format(SOLVEDEXLocalization.Instance.getString("NEXT_FREE_IMAGE"), hours, minutes, seconds);
 		}
 	}
 
@@ -155,8 +154,7 @@ public class DailyDrawingData
 			return null;
 		}
 
-		DailyDrawingInfo info = unlockedPages.Where(x => x.pageId == page.id).FirstOrDefault();
-		return info;
+		return unlockedPages.Where(x => x.pageId == page.id).FirstOrDefault();
 	}
 
 	public bool PageUnlocked(ColoringBookPage page)

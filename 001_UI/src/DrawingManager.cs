@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using j = UnityEngine.JsonUtility;
 using javax.json;
 using UnityEngine;
 using UnityCommon;
@@ -72,8 +71,7 @@ public class DrawingManager
 
 	public UserDrawing CreateUserDrawing(ColoringBookPage page)
 	{
-		UserDrawing drawing = new UserDrawing(page);
-		return drawing;
+		return new UserDrawing(page);
 	}
 
 	public List<UserDrawing> GetUserDrawings(ColoringBookPage page)

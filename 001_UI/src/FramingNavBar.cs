@@ -407,8 +407,7 @@ public class FramingNavBar : MonoBehaviour
 
     public static string GetScreenshotName()
     {
-        string imageName = string.Format("{0}/{1}{2}.jpg", Application.persistentDataPath, SCREENSHOT_NAME_PREFIX, ((DateTime.Now.Ticks/10000).ToString()));
-        return imageName;
+        return string.Format("{0}/{1}{2}.jpg", Application.persistentDataPath, SCREENSHOT_NAME_PREFIX, ((DateTime.Now.Ticks/10000).ToString()));
     }
 
     public void OpenNativeShare()

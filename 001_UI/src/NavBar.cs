@@ -125,7 +125,7 @@ public class NavBar : MonoBehaviour {
             galleryButton.Highlighted = true;
         }
 
-        var dailyPage = DailyDrawingData.Instance.GetTodaysPage();
+        DailyDrawingData.Instance.GetTodaysPage();
         dailyDrawingNotification.gameObject.SetActive(DailyDrawingData.Instance.HasNewPage);
     }
 }

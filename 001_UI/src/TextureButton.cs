@@ -44,7 +44,7 @@ public class TextureButton : MonoBehaviour
     {
         var spriteRequest = GlobalLookupManager.Instance.LoadObjectAsync(drawingTexture.iconRef);
         bool waiting = true;
-        spriteRequest.ManagedWait((GlobalLookupManager.ObjLoadRequest<Sprite>.LoadRequestCallback)((objref, o) => { waiting = false; }));
+        spriteRequest.ManagedWait((objref, o) => { waiting = false; });
         while (waiting)
         {
             yield return null;

@@ -75,7 +75,7 @@ public class UIManager : SingletonBehaviour<UIManager>
     {
         if(hud == null)
         {
-            hud = (Instantiate(hudPrefab) as GameObject).GetComponent<HUD>();
+            hud = Instantiate(hudPrefab).GetComponent<HUD>();
             hud.transform.SetParent(hudPanel, false);
             hud.transform.localScale = Vector3.one;
             hud.GetComponent<RectTransform>().StretchToFit();
@@ -175,8 +175,7 @@ public class UIManager : SingletonBehaviour<UIManager>
     public GameObject CreatePopup(string name)
     {
         if (popupLookup.ContainsKey(name)) {
-            var newPopup = InstantiatePopup(popupLookup[name]);
-            return newPopup;
+            return InstantiatePopup(popupLookup[name]);
         }
         throw new Exception(string.Format("Unknown Popup \"{0}\"", name));
     }
@@ -208,8 +207,7 @@ public class UIManager : SingletonBehaviour<UIManager>
         }
 
         if (menuLookup.ContainsKey(name)) {
-            var newMenu = InstantiateMenu(menuLookup[name]);
-            return newMenu;
+            return InstantiateMenu(menuLookup[name]);
 
         }
         throw new Exception(string.Format("Unknown Menu \"{0}\"", name));
@@ -217,7 +215,7 @@ public class UIManager : SingletonBehaviour<UIManager>
 
     private GameObject InstantiatePopup(GameObject prefab)
     {
-        var popup = Instantiate(prefab) as GameObject;
+        var popup = Instantiate(prefab);
         popup.transform.SetParent(popupHolder.gameObject.transform, false);
         popup.AddComponent<GraphicRaycaster>();
         popup.GetComponent<RectTransform>().StretchToFit();
@@ -229,7 +227,7 @@ public class UIManager : SingletonBehaviour<UIManager>
 
     private GameObject InstantiateMenu(GameObject prefab)
     {
-        var menu = Instantiate(prefab) as GameObject;
+        var menu = Instantiate(prefab);
         StartCoroutine(ShowMenuCo(menu));
         return menu;
     }

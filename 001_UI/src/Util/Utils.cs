@@ -7,9 +7,7 @@ namespace Util
     {
         public static void Destroy(this GameObject go)
         {
-            bool playing = Application.isPlaying;
-    
-            if (playing)
+            if (Application.isPlaying)
             {
                 go.transform.SetParent(null);
                 GameObject.Destroy(go);
@@ -30,9 +28,8 @@ namespace Util
         
         public static void DestroyChild(this Transform t, int idx)
         {
-            bool playing = Application.isPlaying;
             Transform child = t.GetChild(idx);
-            if(playing)
+            if(Application.isPlaying)
             {
                 child.SetParent(null);
                 GameObject.Destroy(child.gameObject);

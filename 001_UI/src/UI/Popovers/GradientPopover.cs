@@ -39,7 +39,7 @@ namespace UI.Popovers
                 // running from zero with no gaps; values 0, 1 and 2 give three buttons.
                 DrawingUtils.FillType fillType = (DrawingUtils.FillType) i;
 
-                GameObject buttonGameObject = (GameObject) GameObject.Instantiate(gradientButtonPrefab);
+                GameObject buttonGameObject = GameObject.Instantiate(gradientButtonPrefab);
                 buttonGameObject.transform.SetParent(buttonGrid.transform, false);
                 buttonGameObject.transform.localScale = Vector3.one;
 
