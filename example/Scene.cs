@@ -42,7 +42,7 @@ public partial class Scene
 		Engine.SetPaths(Path.Combine(content, "app"), saves);
 		Engine.WebRoot = Path.Combine(content, "web");
 		Engine.CacheRoot = Path.Combine(saves, "cache");
-		Engine.SetResourcesPath(Path.Combine(Repo, "001_UI", "Resources"));
+		Engine.SetResourcesPath(Path.Combine(Repo, "UI", "Resources"));
 	}
 
 	// Loads the scene; the game starts at the next frame.

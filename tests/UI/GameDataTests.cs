@@ -245,7 +245,7 @@ public class GameDataTests
     // The game's Resources folder, which holds the store's product list.
     private static string GameResources([CallerFilePath] string file = null)
     {
-        return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..", "..", "001_UI", "Resources"));
+        return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..", "..", "UI", "Resources"));
     }
 
     [Fact]

@@ -102,7 +102,7 @@ public class MenuTests
 
     private static string GameResources([CallerFilePath] string file = null)
     {
-        return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..", "..", "001_UI", "Resources"));
+        return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..", "..", "UI", "Resources"));
     }
 
     private static void InitStore()
